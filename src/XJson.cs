@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;  
+using System.Xml; 
+
+
+namespace MainProxy
+{   
+    [ComVisible(true)]
+    [Guid("89439AD1-756F-4f9c-BFB4-18236F63282A")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class XJson
+    {
+        private string LastError { get; set; }
+
+        public bool JsonFile2XmlFile( string jsonPath, string filePath)
+        {
+            try
+            {
+                string json = System.IO.File.ReadAllText(jsonPath, System.Text.Encoding.UTF8);
+                return Json2XmlFile(json, filePath);
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return false;
+            }
+        }
+        public bool  Json2XmlFile( string json, string filePath)
+        {
+            try
+            {
+                
+                XmlDocument doc = json.DeserializeXmlNode("root", "array");
+                doc.InsertBefore(doc.CreateXmlDeclaration("1.0", "UTF-8", string.Empty), doc.FirstChild);
+                doc.Save(filePath);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return false;
+            }
+        }
+
+        public string Json2Xml(string json)
+        {
+            try {
+                XmlDocument doc = json.DeserializeXmlNode("root", "array");
+                return  doc.OuterXml;
+            }
+            catch (Exception ex)
+            {
+                LastError = ex.Message;
+                return "";
+            }
+
+        }
+        public string GetlastError()
+        {
+            return LastError;
+        }
+
+   
+    }
+
+    internal static class JsonExtensions
+    {
+        public static XmlDocument DeserializeXmlNode(this string json, string rootName, string rootPropertyName)
+        {
+            return JsonExtensions.DeserializeXmlNode(new StringReader(json), rootName, rootPropertyName);
+        }
+
+        public static XmlDocument DeserializeXmlNode(this TextReader textReader, string rootName, string rootPropertyName)
+        {
+            string str = "{" + JsonConvert.SerializeObject(rootPropertyName) + ":";
+            string str2 = "}";
+            using (TextReader reader = new StringReader(str).Concat(textReader).Concat(new StringReader(str2)))
+            {
+                JsonSerializerSettings settings = new JsonSerializerSettings
+                {
+                    Converters = { new XmlNodeConverter { DeserializeRootElementName = rootName } },
+                    DateParseHandling = DateParseHandling.None
+                };
+                using (JsonTextReader reader2 = new JsonTextReader(reader)
+                {
+                    CloseInput = false,
+                    DateParseHandling = DateParseHandling.None
+                })
+                {
+                    return JsonSerializer.CreateDefault(settings).Deserialize<XmlDocument>(reader2);
+                }
+            }
+        }
+
+    }
+
+}
