@@ -97,6 +97,51 @@ namespace MainProxy
             }
         }
 
+        public static TextReader Concat(this TextReader first, TextReader second)
+        {
+            return new ConcatenatedTextReader(first, second);
+        }
+    }
+
+    internal class ConcatenatedTextReader : TextReader
+    {
+        private readonly TextReader first;
+        private readonly TextReader second;
+
+        public ConcatenatedTextReader(TextReader first, TextReader second)
+        {
+            this.first = first;
+            this.second = second;
+        }
+
+        public override int Peek()
+        {
+            int c = first.Peek();
+            return c >= 0 ? c : second.Peek();
+        }
+
+        public override int Read()
+        {
+            int c = first.Read();
+            return c >= 0 ? c : second.Read();
+        }
+
+        public override int Read(char[] buffer, int index, int count)
+        {
+            int n = first.Read(buffer, index, count);
+            return n > 0 ? n : second.Read(buffer, index, count);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                first.Dispose();
+                second.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
     }
 
 }
