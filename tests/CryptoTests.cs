@@ -2,14 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using MainProxy;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Xunit;
 
 public class CryptoTests
@@ -100,18 +93,7 @@ public class CryptoTests
     [Fact]
     public void P7BGivesTheSignedContent()
     {
-        var gen = new RsaKeyPairGenerator();
-        gen.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-        var keys = gen.GenerateKeyPair();
-        var certGen = new X509V3CertificateGenerator();
-        var name = new X509Name("CN=teszt");
-        certGen.SetSerialNumber(BigInteger.One);
-        certGen.SetIssuerDN(name);
-        certGen.SetSubjectDN(name);
-        certGen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-        certGen.SetNotAfter(DateTime.UtcNow.AddDays(1));
-        certGen.SetPublicKey(keys.Public);
-        var cert = certGen.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
+        var (cert, keys) = TestCerts.Make("teszt");
         var cms = new CmsSignedDataGenerator();
         cms.AddSigner(keys.Private, cert, CmsSignedGenerator.DigestSha256);
         var signed = cms.Generate(new CmsProcessableByteArray(Text), true).GetEncoded();
