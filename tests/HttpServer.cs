@@ -73,4 +73,13 @@ public sealed class HttpServer : IDisposable
     }
 
     public void Dispose() => listener.Stop();
+
+    public static int FreePort()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return port;
+    }
 }

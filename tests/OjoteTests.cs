@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using MainProxy;
 using Xunit;
 
@@ -8,10 +6,7 @@ public class OjoteTests
 {
     private static (OjoteServer, string) Start()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-        free.Stop();
+        var url = "http://127.0.0.1:" + HttpServer.FreePort() + "/";
         return (new OjoteServer(url, "kliens", "jelszó", Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ojote.csv")), url);
     }
 
