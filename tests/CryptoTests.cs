@@ -36,7 +36,7 @@ public class CryptoTests
         var auth = Encoding.ASCII.GetBytes("hdr");
         var enc = c.EncryptAESGCM(Text, key, auth);
         Assert.Equal(auth, enc.Take(3));
-        Assert.Equal(Text, c.DecryptAESGCM(enc, key, 3).Take(Text.Length));
+        Assert.Equal(Text, c.DecryptAESGCM(enc, key, 3));
         enc[enc.Length - 1] ^= 1;
         Assert.Empty(c.DecryptAESGCM(enc, key, 3));
         Assert.Contains("mac check", c.GetlastError());
