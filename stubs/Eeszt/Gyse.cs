@@ -84,13 +84,20 @@ namespace Eeszt.EGyse
             return "OK";
         }
 
+        // The one prescription of the id, looked up once, with its dispenses.
+        private static string ById(string system, string idType, string id, bool extended, ref string result)
+        {
+            var found = Find(idType, id);
+            return Search(system, p => p == found, true, extended, ref result);
+        }
+
         public string PrescriptionSearchByPatient(NameValueCollection s, string patientId, ref string result) => Search("DEFAULT", p => p.PatientId == patientId, false, false, ref result);
         public string PrescriptionSearchByPatientSP(NameValueCollection s, string patientId, ref string result) => Search("SP", p => p.PatientId == patientId, false, false, ref result);
         public string prescriptionSearchByDispenser(NameValueCollection s, string dispenser, ref string result) => Search("DEFAULT", p => p.Dispenses.Any(d => d.Dispenser == dispenser), true, false, ref result);
         public string prescriptionSearchByDispenserWithoutDispenseData(NameValueCollection s, string dispenser, ref string result) => Search("DEFAULT", p => p.Dispenses.Any(d => d.Dispenser == dispenser), false, false, ref result);
-        public string PrescriptionSearchById(NameValueCollection s, string idType, string id, ref string result) => Search("DEFAULT", p => p == Find(idType, id), true, false, ref result);
-        public string PrescriptionSearchByIdSP(NameValueCollection s, string idType, string id, ref string result) => Search("SP", p => p == Find(idType, id), true, false, ref result);
-        public string PrescriptionExtendedSearchById(NameValueCollection s, string idType, string id, ref string result) => Search("DEFAULT", p => p == Find(idType, id), true, true, ref result);
+        public string PrescriptionSearchById(NameValueCollection s, string idType, string id, ref string result) => ById("DEFAULT", idType, id, false, ref result);
+        public string PrescriptionSearchByIdSP(NameValueCollection s, string idType, string id, ref string result) => ById("SP", idType, id, false, ref result);
+        public string PrescriptionExtendedSearchById(NameValueCollection s, string idType, string id, ref string result) => ById("DEFAULT", idType, id, true, ref result);
 
         public string PrescriptionCreate(NameValueCollection s, string integrationId, byte[] prescriptionData, string xmlversion, ref string prescriptionId)
         {

@@ -43,7 +43,7 @@ namespace Eeszt.Alairas
         public const string SessionKey = "SamlAssertion";
         private static readonly XNamespace Saml = "urn:oasis:names:tc:SAML:2.0:assertion";
         private static readonly ConcurrentDictionary<string, DateTime> Issued = new ConcurrentDictionary<string, DateTime>();
-        public static TimeSpan Lifetime = TimeSpan.FromHours(1);
+        private static readonly TimeSpan Lifetime = TimeSpan.FromHours(1);
 
         public static EesztTokenItem Issue(string user, string method)
         {
