@@ -120,7 +120,7 @@ namespace MainProxy
             {
                 if(i == 0)
                 {
-                    path = list[0];
+                    path = (remotePath.StartsWith("/") ? "/" : "") + list[0];
                 }
                 else
                 {

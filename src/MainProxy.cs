@@ -530,9 +530,8 @@ namespace MainProxy
                     // start of a new field
                     if (atFieldStart)
                     {
-                        if (c == InputFieldWrapper[0]) inQuotes = true;
                         atFieldStart = false;
-                        continue;
+                        if (c == InputFieldWrapper[0]) { inQuotes = true; continue; }
                     }
 
                     if (inQuotes)

@@ -20,7 +20,7 @@ public class FileTests
     [Fact]
     public void DelimitedFileIsReadInChunksAsTabText()
     {
-        var path = Temp("a.csv", Encoding.UTF8.GetBytes("a;\"b;c\";\"d\"\"e\"\r\n\"f\r\ng\";h;i\r\nj;k;l\r\n"));
+        var path = Temp("a.csv", Encoding.UTF8.GetBytes("a;\"b;c\";\"d\"\"e\"\r\n\"f\r\ng\";h;i\r\nj;;\"k\r\nl\";m\r\n"));
         var s = new DelimitedFileSession { InputEncodingName = "UTF-8" };
         string lines = null;
         Assert.Equal(-1, s.GetNextRows(2, ref lines));
@@ -30,9 +30,9 @@ public class FileTests
         Assert.Equal("Előbb le kell zárni az előző munkamenetet!", s.GetlastError());
         Assert.Equal(2, s.GetNextRows(2, ref lines));
         Assert.Equal("a\tb;c\t\"d\"\"e\"\r\n\"f\ng\"\th\ti", lines);
-        s.OutputFieldMaxCount = 2;
+        s.OutputFieldMaxCount = 3;
         Assert.Equal(1, s.GetNextRows(2, ref lines));
-        Assert.Equal("j\tk", lines);
+        Assert.Equal("j\t\t\"k\nl\"", lines);
         Assert.Equal(0, s.GetNextRows(2, ref lines));
         Assert.Equal(1, s.CloseFile());
         Assert.Equal(-1, s.OpenFile(path + ".missing"));
