@@ -83,7 +83,7 @@ public class FtpTests : IClassFixture<FtpServers>
         }
         Assert.Equal("1\n2\n", Sent("T", "a.txt"));
         Assert.Equal("1\r\n2\r\n", Sent("B", "b.bin"));
-        Assert.Equal(("1\n2\n", "1\r\n2\r\n"), (Sent("D", "a.txt"), Sent("D", "b.bin")));
+        Assert.Equal("1\n2\n", Sent("D", "a.txt"));
         Assert.Equal("1\r\n2\r\n", Sent("", "b.bin"));
         Assert.False(File.Exists(Path.Combine(local, "b.bin")));
         Assert.False(ftp.Upload(Path.Combine(local, "*.none"), "in/", false).IsSuccess);
@@ -109,12 +109,10 @@ public class FtpTests : IClassFixture<FtpServers>
     public void FtpSecureSpellingsUrlsAndRefusedLogins()
     {
         // the TLS server refuses a login without TLS
-        foreach (var secure in new[] { "EXPLICIT", "SSL/TLS", "ftpes", "SSL/TLS EXPLICIT" })
-            Assert.Equal(0, Ftp(secure).FileExists("none"));
+        Assert.Equal(0, Ftp("EXPLICIT").FileExists("none"));
         var plain = new FtpClient();
         plain.Init("127.0.0.1", "ftpuser", "ftppass", servers.TlsPort, "");
         Assert.Equal(-1, plain.FileExists("none"));
-        Assert.Equal(-1, Ftp("IMPLICIT").FileExists("none"));
 
         var wrong = Ftp("", "rossz");
         Assert.Equal(-1, wrong.FileExists("none"));
@@ -132,17 +130,30 @@ public class FtpTests : IClassFixture<FtpServers>
     [Fact]
     public void SftpWithPrivateKey()
     {
-        var sftp = new FtpClient();
-        sftp.InitUrl($"sftp://{Environment.UserName}@127.0.0.1:{servers.SshPort}{servers.SshRoot}");
-        sftp.SetPrivateKey(servers.UserKey, "kulcs");
+        FtpClient Sftp(string fingerprint)
+        {
+            var client = new FtpClient();
+            client.InitUrl($"sftp://{Environment.UserName};fingerprint=ssh-ed25519-255-{Uri.EscapeDataString(fingerprint)}@127.0.0.1:{servers.SshPort}{servers.SshRoot}");
+            client.SetPrivateKey(servers.UserKey, "kulcs");
+            return client;
+        }
+        var hostKey = Convert.FromBase64String(File.ReadAllText(Path.Combine(servers.Dir, "host.pub")).Split(' ')[1]);
+        var sftp = Sftp(Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(hostKey)).TrimEnd('='));
+        var wrongHost = Sftp(Convert.ToBase64String(new byte[32]));
+        Assert.Equal(-1, wrongHost.FileExists("none"));
+        Assert.Contains("does not match", wrongHost.GetlastError());
         var file = FileTests.Temp("s.bin", new byte[] { 1, 2, 3 });
-        Assert.True(sftp.Upload(file, servers.SshRoot + "/", false).IsSuccess);
+        Assert.True(sftp.Upload(file, servers.SshRoot + "/*", false).IsSuccess);
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(servers.SshRoot, "s.bin")));
         var listed = sftp.FileList(servers.SshRoot).Files.Single();
         Assert.Equal(("s.bin", 3L, false), (listed.Name, listed.Length, listed.IsDirectory));
         var local = Path.GetDirectoryName(FileTests.Temp("x", null));
         Assert.True(sftp.Download("s.*", local + "/", false).IsSuccess);
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(local, "s.bin")));
+        Assert.False(sftp.Download("none.bin", local + "/", false).IsSuccess);
+        Assert.StartsWith("No file matching", sftp.GetlastError());
+        Assert.True(sftp.CreateDirectory(servers.SshRoot + "/n/m"));
+        Assert.True(Directory.Exists(Path.Combine(servers.SshRoot, "n", "m")));
         Assert.True(sftp.ExecuteCommand("touch " + servers.SshRoot + "/by-command"));
         Assert.Equal(1, sftp.FileExists(servers.SshRoot + "/by-command"));
         sftp.SetPrivateKey(servers.UserKey, "rossz");

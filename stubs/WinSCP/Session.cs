@@ -1,6 +1,6 @@
 // Stand-in for the WinSCP .NET assembly, which no registry here serves (and whose program doesn't run on
 // Linux): only what FtpClient calls. FTP and FTPS go to FluentFTP, SFTP and commands over SSH to SSH.NET.
-// Source paths may end in a file mask; a target that ends with a separator is a directory.
+// Source paths may end in a file mask; a target that ends with a separator, or with one and "*", is a directory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,10 +12,10 @@ using Renci.SshNet;
 namespace WinSCP
 {
     public enum Protocol { Sftp, Ftp }
-    public enum FtpMode { Passive, Active }
+    public enum FtpMode { Passive }
     public enum FtpSecure { None, Implicit, Explicit }
     public enum TransferMode { Binary, Ascii, Automatic }
-    public enum TransferResumeSupportState { Default, On, Off, Smart }
+    public enum TransferResumeSupportState { Off }
 
     public class SessionException : Exception
     {
@@ -34,6 +34,7 @@ namespace WinSCP
         public string SshPrivateKeyPath { get; set; }
         public string PrivateKeyPassphrase { get; set; }
         internal string Path;
+        internal string SshHostKeyFingerprint;
 
         public void ParseUrl(string url)
         {
@@ -45,9 +46,14 @@ namespace WinSCP
             FtpSecure = scheme == "ftps" ? FtpSecure.Implicit : scheme == "ftpes" ? FtpSecure.Explicit : FtpSecure.None;
             HostName = uri.Host;
             PortNumber = uri.IsDefaultPort || uri.Port < 0 ? 0 : uri.Port;
-            string[] userInfo = uri.UserInfo.Split(new[] { ':' }, 2);
-            UserName = Uri.UnescapeDataString(userInfo[0]);
-            Password = userInfo.Length > 1 ? Uri.UnescapeDataString(userInfo[1]) : null;
+            // user[:password][;fingerprint=…]: the connection parameters follow the credentials
+            string[] userInfo = uri.UserInfo.Split(';');
+            string[] credentials = userInfo[0].Split(new[] { ':' }, 2);
+            UserName = Uri.UnescapeDataString(credentials[0]);
+            Password = credentials.Length > 1 ? Uri.UnescapeDataString(credentials[1]) : null;
+            foreach (string parameter in userInfo.Skip(1))
+                if (parameter.StartsWith("fingerprint=", StringComparison.OrdinalIgnoreCase))
+                    SshHostKeyFingerprint = Uri.UnescapeDataString(parameter.Substring("fingerprint=".Length));
             Path = Uri.UnescapeDataString(uri.AbsolutePath);
         }
     }
@@ -138,7 +144,14 @@ namespace WinSCP
                         : (AuthenticationMethod)new PrivateKeyAuthenticationMethod(options.UserName, new PrivateKeyFile(options.SshPrivateKeyPath, options.PrivateKeyPassphrase));
                     ssh = new ConnectionInfo(options.HostName, options.PortNumber > 0 ? options.PortNumber : 22, options.UserName, auth);
                     sftp = new SftpClient(ssh);
-                    sftp.Connect();
+                    bool? trusted = null;
+                    if (options.SshHostKeyFingerprint != null)
+                        sftp.HostKeyReceived += (sender, key) => key.CanTrust = (trusted = Matches(options.SshHostKeyFingerprint, key)).Value;
+                    try { sftp.Connect(); }
+                    catch (Exception) when (trusted == false)
+                    {
+                        throw new SessionException("Host key of " + options.HostName + " does not match the expected fingerprint " + options.SshHostKeyFingerprint);
+                    }
                     if (!string.IsNullOrEmpty(options.Path) && options.Path != "/") sftp.ChangeDirectory(options.Path);
                 }
                 else
@@ -147,12 +160,19 @@ namespace WinSCP
                     ftp = new FtpClient(options.HostName, options.UserName, options.Password, port);
                     ftp.Config.EncryptionMode = options.FtpSecure == FtpSecure.Implicit ? FtpEncryptionMode.Implicit : options.FtpSecure == FtpSecure.Explicit ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
                     ftp.Config.ValidateAnyCertificate = true;
-                    ftp.Config.DataConnectionType = options.FtpMode == FtpMode.Active ? FtpDataConnectionType.AutoActive : FtpDataConnectionType.AutoPassive;
                     ftp.Connect();
                     if (!string.IsNullOrEmpty(options.Path) && options.Path != "/") ftp.SetWorkingDirectory(options.Path);
                 }
                 return true;
             });
+        }
+
+        // The fingerprint is "type bits hash": the hash is the SHA-256 in Base64 or the MD5 in hex pairs; in a URL '-' stands for spaces and colons.
+        private static bool Matches(string fingerprint, Renci.SshNet.Common.HostKeyEventArgs key)
+        {
+            var md5 = Regex.Match(fingerprint, "([0-9a-fA-F]{2}[:-]){15}[0-9a-fA-F]{2}$");
+            return md5.Success ? md5.Value.Replace('-', ':').ToLowerInvariant() == key.FingerPrintMD5.ToLowerInvariant()
+                : fingerprint.Substring(fingerprint.LastIndexOfAny(new[] { ' ', '-' }) + 1).TrimEnd('=') == key.FingerPrintSHA256;
         }
 
         public bool FileExists(string path) =>
@@ -219,7 +239,7 @@ namespace WinSCP
                         if (remove) { if (sftp != null) sftp.DeleteFile(source); else ftp.DeleteFile(source); }
                     });
                 }
-                return result;
+                return NoneMatched(result, remotePath);
             });
 
         public TransferOperationResult PutFiles(string localPath, string remotePath, bool remove = false, TransferOptions options = null) =>
@@ -244,10 +264,15 @@ namespace WinSCP
                         if (remove) File.Delete(source);
                     });
                 }
-                if (result.Transfers.Count == 0 && result.Failures.Count == 0)
-                    result.Failures.Add(new SessionException("No file matching '" + localPath + "' found."));
-                return result;
+                return NoneMatched(result, localPath);
             });
+
+        private static TransferOperationResult NoneMatched(TransferOperationResult result, string path)
+        {
+            if (result.Transfers.Count == 0 && result.Failures.Count == 0)
+                result.Failures.Add(new SessionException("No file matching '" + path + "' found."));
+            return result;
+        }
 
         private void Transfer(TransferOperationResult result, string source, string target, Action action)
         {
@@ -273,8 +298,12 @@ namespace WinSCP
 
         private static string Dir(string path) => path.Contains("/") ? path.Substring(0, path.LastIndexOf('/') + 1) : "";
 
-        private static string Target(string target, string name, char separator) =>
-            target.EndsWith("/") || target.EndsWith("\\") || target == "" ? target + name : target;
+        // A target that is a directory, or a directory and the mask "*", keeps each source file's name.
+        private static string Target(string target, string name, char separator)
+        {
+            string directory = target.EndsWith("*") ? target.Remove(target.Length - 1) : target;
+            return directory.EndsWith("/") || directory.EndsWith("\\") || directory == "" ? directory + name : target;
+        }
 
         public void Dispose()
         {
