@@ -10,8 +10,8 @@ public class DocFuncTests
 {
     private const string Html = "<html><head><title>T</title><style>p{color:red}</style></head><body><h1>Cím</h1>" +
         "<p>Első &amp; <b>vastag ő</b> <i>dőlt</i> <u>alá</u></p><ul><li>a</li><li>b</li></ul>" +
-        "<table><tr><td>1</td><td>2</td></tr></table>x<br>y<script>var z = 1;</script></body></html>";
-    private const string Text = "Cím\r\nElső & vastag ő dőlt alá\r\na\r\nb\r\n1\t2\r\nx\r\ny\r\n";
+        "<table><tr><td></td><td>1</td><td>2</td></tr></table>x<br>y<script>var z = 1;</script></body></html>";
+    private const string Text = "Cím\r\nElső & vastag ő dőlt alá\r\na\r\nb\r\n\t1\t2\r\nx\r\ny\r\n";
 
     [Fact]
     public void HtmlBecomesPlainText()

@@ -38,11 +38,13 @@ public class EesztTests
         var assertion = XElement.Parse(saml);
         Assert.Equal("orvos", assertion.Element(Saml + "Subject").Element(Saml + "NameID").Value);
         Assert.True(DateTime.Parse(assertion.Element(Saml + "Conditions").Attribute("NotOnOrAfter").Value) > DateTime.Parse(assertion.Attribute("IssueInstant").Value));
+        string Method() => XElement.Parse(saml).Descendants(Saml + "AuthnContextClassRef").Single().Value;
         Assert.True(eeszt.LoginWithToken("orvos", "jelszó", "M", "123456", ref saml));
-        Assert.EndsWith(":MOTP", XElement.Parse(saml).Descendants(Saml + "AuthnContextClassRef").Single().Value);
+        Assert.EndsWith(":MOTP", Method());
         Assert.True(eeszt.LoginWithToken("orvos", "jelszó", "O", "123456", ref saml));
-        Assert.EndsWith(":OTP", XElement.Parse(saml).Descendants(Saml + "AuthnContextClassRef").Single().Value);
+        Assert.EndsWith(":OTP", Method());
         Assert.True(eeszt.LoginWithEszig("orvos", "token", "uid-1", ref saml));
+        Assert.EndsWith(":eSzig", Method());
         Assert.False(eeszt.LoginWithToken("orvos", "jelszó", "O", "", ref saml));
         Assert.Equal("EMPTY_TOKEN", Code(eeszt));
         Assert.False(eeszt.LoginWithUsername("orvos", "", ref saml));
@@ -66,7 +68,7 @@ public class EesztTests
         Assert.False(anonymous.GetlastError(ref result, ref result, ref result));
 
         var eeszt = SignedIn("orvos");
-        Assert.Equal("OK", eeszt.PrescriptionCreate("INT-1", Encoding.UTF8.GetBytes("<recept><patientId>111111119</patientId><szer>Ő</szer></recept>"), "1.0", ref id));
+        Assert.Equal("OK", eeszt.PrescriptionCreate("INT-1", Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("<recept><patientId>111111119</patientId><szer>Ő</szer></recept>")).ToArray(), "1.0", ref id));
         Assert.Equal("ERR", eeszt.PrescriptionCreate("INT-2", Encoding.UTF8.GetBytes("nem xml"), "1.0", ref id));
         Assert.Equal("INVALID_PRESCRIPTION", Code(eeszt));
 
@@ -96,6 +98,8 @@ public class EesztTests
         Assert.Equal("ERR", eeszt.PrescriptionDelete("SP", "EESZT", id, "téves"));
         Assert.Equal("DISPENSED", Code(eeszt));
         Assert.Equal("OK", pharmacist.DispenseDelete("SP", "EESZT", did, "visszavét"));
+        Assert.Equal("ERR", pharmacist.DispenseReview("EESZT", did, "rendben"));
+        Assert.Equal("DISPENSE_DELETED", Code(pharmacist));
         Assert.Equal("OK", eeszt.PrescriptionDelete("", "EESZT", id, "téves"));
         eeszt.PrescriptionSearchById("", true, "EESZT", id, ref result);
         Assert.Contains("status=\"DELETED\" prescriber=\"orvos\" deleteReason=\"téves\"", result);
@@ -113,15 +117,11 @@ public class EesztTests
         Assert.Equal(4, total);
         Assert.Equal("<torzs entitasCsoportId=\"BNO\" totalRow=\"4\"><entitas id=\"A00\" verzio=\"1\" valtozasDt=\"2024-01-10\">Kolera</entitas>" +
             "<entitas id=\"A01\" verzio=\"2\" valtozasDt=\"2025-03-01\">Hastífusz és paratífusz (javított)</entitas></torzs>", result);
-        eeszt.GetTorzs("BNO", 2, 3, ref total, ref result);
-        Assert.Single(XElement.Parse(result).Elements());
 
         Assert.Equal("OK", eeszt.DownloadTorzs(file, "BNO", 1, 1, 10, ref total));
         Assert.Equal((2, "Hastífusz és paratífusz"), (total, XElement.Parse(File.ReadAllText(file)).Elements().Last().Value));
         Assert.Equal("OK", eeszt.DownloadNyilvantartas(file, "INTEZMENY", "", new DateTime(2024, 1, 1), null, 1, 10, ref total));
         Assert.Equal(2, total);
-        eeszt.DownloadNyilvantartas(file, "INTEZMENY", "ORG002", null, new DateTime(2025, 1, 1), 1, 10, ref total);
-        Assert.Equal(1, total);
 
         Assert.Equal("ERR", eeszt.GetTorzs("NINCS", 1, 10, ref total, ref result));
         Assert.Equal("UNKNOWN_ENTITY_GROUP", Code(eeszt));

@@ -29,6 +29,14 @@ public class PdfTests
         }
         using (var g = XGraphics.FromPdfPage(doc.AddPage()))
             g.DrawString("Második oldal", new XFont("DejaVu", 10, XFontStyleEx.Regular, options[1]), XBrushes.Black, 50, 50);
+        // and a simple font whose /Differences name ő ű Ő, with no ToUnicode map
+        var font = new PdfDictionary(doc);
+        font.Elements["/Subtype"] = new PdfName("/Type1");
+        font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        font.Elements["/Encoding"] = new PdfDictionary(doc);
+        ((PdfDictionary)font.Elements["/Encoding"]).Elements["/Differences"] = new PdfArray(doc, new PdfInteger(128), new PdfName("/odblacute"), new PdfName("/udblacute"), new PdfName("/uni0150"));
+        doc.Pages[1].Resources.Elements.GetDictionary("/Font").Elements["/FD"] = font;
+        doc.Pages[1].Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("BT /FD 10 Tf 50 100 Td <80818241> Tj ET"));
         if (emptyNameTree)
         {
             var names = new PdfDictionary(doc);
@@ -53,7 +61,7 @@ public class PdfTests
         var pdf = new MainPDFFunc();
         string text = null, err = null;
         Assert.True(pdf.TEXTFromPDF(MakePdf(), ref text, ref err));
-        Assert.Equal("Hello world\r\nÁrvíztűrő tükörfúrógép\r\nMásodik oldal", text);
+        Assert.Equal("Hello world\r\nÁrvíztűrő tükörfúrógép\r\nMásodik oldal\r\nőűŐA", text);
         Assert.False(pdf.TEXTFromPDF("/nonexistent.pdf", ref text, ref err));
         Assert.Contains("FileNotFound", err);
     }

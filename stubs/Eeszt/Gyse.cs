@@ -12,16 +12,16 @@ using Eeszt.Igenylesek;
 
 namespace Eeszt.Igenylesek
 {
-    public class Dispense
+    internal class Dispense
     {
-        public string Id, IntegrationId, PatientId, PatientIdType, Dispenser, System, Status = "INSERTED", Note, XmlVersion;
+        public string Id, IntegrationId, PatientId, Dispenser, System, Status = "INSERTED", Note;
         public DateTime Timestamp;
         public byte[] Data;
     }
 
-    public class Prescription
+    internal class Prescription
     {
-        public string Id, IntegrationId, PatientId, Prescriber, XmlVersion, Status = "ACTIVE", DeleteReason, DeletedBy;
+        public string Id, IntegrationId, PatientId, Prescriber, Status = "ACTIVE", DeleteReason;
         public byte[] Data;
         public readonly List<Dispense> Dispenses = new List<Dispense>();
     }
@@ -29,17 +29,20 @@ namespace Eeszt.Igenylesek
 
 namespace Eeszt.Xml
 {
-    public static class EesztXml
+    internal static class EesztXml
     {
+        // XML data as the caller's bytes hold it, a byte-order mark or an encoding declaration included.
+        public static XElement Parse(byte[] data) => XElement.Load(new System.IO.MemoryStream(data));
+
         public static XElement ToXml(Prescription p, bool withDispenses, bool extended) =>
             new XElement("prescription", new XAttribute("id", p.Id), new XAttribute("integrationId", p.IntegrationId), new XAttribute("patientId", p.PatientId),
                 new XAttribute("status", p.Status), new XAttribute("prescriber", p.Prescriber),
                 extended && p.DeleteReason != null ? new XAttribute("deleteReason", p.DeleteReason) : null,
-                XElement.Parse(System.Text.Encoding.UTF8.GetString(p.Data)),
+                Parse(p.Data),
                 withDispenses ? p.Dispenses.Select(d => new XElement("dispense", new XAttribute("id", d.Id), new XAttribute("integrationId", d.IntegrationId),
                     new XAttribute("system", d.System), new XAttribute("status", d.Status), new XAttribute("dispenser", d.Dispenser),
                     new XAttribute("timestamp", d.Timestamp.ToString("s")), d.Note != null ? new XAttribute("note", d.Note) : null,
-                    extended && d.Data != null ? XElement.Parse(System.Text.Encoding.UTF8.GetString(d.Data)) : null)) : null);
+                    extended && d.Data != null ? Parse(d.Data) : null)) : null);
 
         public static string List(string system, IEnumerable<XElement> items) =>
             new XElement("prescriptions", new XAttribute("system", system), items).ToString(SaveOptions.DisableFormatting);
@@ -74,6 +77,7 @@ namespace Eeszt.EGyse
             lock (Store)
             {
                 var d = Store.SelectMany(p => p.Dispenses).FirstOrDefault(x => idType == "INTEGRATION" ? x.IntegrationId == id : x.Id == id);
+                if (d?.Status == "DELETED") throw new EesztException("DISPENSE_DELETED", "A kiadás törölve van.");
                 return d ?? throw new EesztException("UNKNOWN_DISPENSE", "Nincs ilyen kiadás: " + idType + " " + id);
             }
         }
@@ -102,11 +106,11 @@ namespace Eeszt.EGyse
         public string PrescriptionCreate(NameValueCollection s, string integrationId, byte[] prescriptionData, string xmlversion, ref string prescriptionId)
         {
             XElement data;
-            try { data = XElement.Parse(System.Text.Encoding.UTF8.GetString(prescriptionData)); }
+            try { data = EesztXml.Parse(prescriptionData); }
             catch (XmlException ex) { throw new EesztException("INVALID_PRESCRIPTION", "A vény adatai nem XML: " + ex.Message); }
             string patient = data.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == "patientId")?.Value;
             if (string.IsNullOrEmpty(patient)) throw new EesztException("INVALID_PRESCRIPTION", "A vényen nincs patientId.");
-            var p = new Prescription { Id = NewId("V"), IntegrationId = integrationId, PatientId = patient, Prescriber = user, XmlVersion = xmlversion, Data = prescriptionData };
+            var p = new Prescription { Id = NewId("V"), IntegrationId = integrationId, PatientId = patient, Prescriber = user, Data = prescriptionData };
             lock (Store) Store.Add(p);
             prescriptionId = p.Id;
             return "OK";
@@ -117,7 +121,7 @@ namespace Eeszt.EGyse
             var p = Find(idType, id);
             if (p.Status == "DELETED") throw new EesztException("ALREADY_DELETED", "A vény már törölve van.");
             if (p.Dispenses.Any(d => d.Status != "DELETED")) throw new EesztException("DISPENSED", "Kiadott vény nem törölhető.");
-            (p.Status, p.DeleteReason, p.DeletedBy) = ("DELETED", desc, user);
+            (p.Status, p.DeleteReason) = ("DELETED", desc);
             return "OK";
         }
 
@@ -129,7 +133,7 @@ namespace Eeszt.EGyse
             var p = Find(idType, id);
             if (p.Status == "DELETED") throw new EesztException("PRESCRIPTION_DELETED", "Törölt vényre nem lehet kiadást rögzíteni.");
             if (p.PatientId != patientId) throw new EesztException("PATIENT_MISMATCH", "A vény nem ehhez a beteghez tartozik.");
-            var d = new Dispense { Id = NewId("K"), IntegrationId = integrationId, PatientId = patientId, PatientIdType = patientIdType, Dispenser = user, System = system, Timestamp = timestamp };
+            var d = new Dispense { Id = NewId("K"), IntegrationId = integrationId, PatientId = patientId, Dispenser = user, System = system, Timestamp = timestamp };
             lock (Store) p.Dispenses.Add(d);
             dispenseId = d.Id;
             return "OK";
@@ -142,11 +146,10 @@ namespace Eeszt.EGyse
         private string Register(string system, DateTime timestamp, string idType, string id, byte[] data, string xmlversion, bool modify)
         {
             var d = FindDispense(idType, id);
-            if (d.Status == "DELETED") throw new EesztException("DISPENSE_DELETED", "A kiadás törölve van.");
             if (modify != (d.Data != null)) throw new EesztException(modify ? "NOT_REGISTERED" : "ALREADY_REGISTERED", modify ? "A kiadás még nincs regisztrálva." : "A kiadás már regisztrálva van.");
-            try { XElement.Parse(System.Text.Encoding.UTF8.GetString(data)); }
+            try { EesztXml.Parse(data); }
             catch (XmlException ex) { throw new EesztException("INVALID_DISPENSE", "A kiadás adatai nem XML: " + ex.Message); }
-            (d.Data, d.XmlVersion, d.Timestamp, d.Status) = (data, xmlversion, timestamp, modify ? "MODIFIED" : "REGISTERED");
+            (d.Data, d.Timestamp, d.Status) = (data, timestamp, modify ? "MODIFIED" : "REGISTERED");
             if (!modify) d.System = system;
             return "OK";
         }
@@ -158,7 +161,6 @@ namespace Eeszt.EGyse
         private string DeleteDispense(string idType, string id, string desc)
         {
             var d = FindDispense(idType, id);
-            if (d.Status == "DELETED") throw new EesztException("DISPENSE_DELETED", "A kiadás már törölve van.");
             (d.Status, d.Note) = ("DELETED", desc);
             return "OK";
         }

@@ -38,9 +38,8 @@ namespace Eeszt.Alairas.Tokens
 namespace Eeszt.Alairas
 {
     // Issues the assertions and tells whether a session holds one of them that is still valid.
-    public static class AssertionIssuer
+    internal static class AssertionIssuer
     {
-        public const string SessionKey = "SamlAssertion";
         private static readonly XNamespace Saml = "urn:oasis:names:tc:SAML:2.0:assertion";
         private static readonly ConcurrentDictionary<string, DateTime> Issued = new ConcurrentDictionary<string, DateTime>();
         private static readonly TimeSpan Lifetime = TimeSpan.FromHours(1);
@@ -64,7 +63,7 @@ namespace Eeszt.Alairas
         // The user the session's assertion was issued to; refused unless it was issued here and is still valid.
         public static string User(NameValueCollection session)
         {
-            string xml = session?[SessionKey];
+            string xml = session?["SamlAssertion"];
             if (string.IsNullOrEmpty(xml)) throw new EesztException("NOT_AUTHENTICATED", "Nincs bejelentkezve: a munkamenetben nincs SAML assertion.");
             if (!Issued.TryGetValue(xml, out DateTime expires)) throw new EesztException("INVALID_ASSERTION", "A SAML assertion nem az EESZT-től származik.");
             if (DateTime.UtcNow >= expires) throw new EesztException("ASSERTION_EXPIRED", "A SAML assertion lejárt.");
@@ -117,14 +116,13 @@ namespace Eeszt.Stsp
 {
     public class EszigEidServiceNoSaml
     {
-        public const string SessionKey = "EszigUrl";
         private readonly string address;
 
-        public EszigEidServiceNoSaml(NameValueCollection sessionInfo) { address = sessionInfo?[SessionKey]; }
+        public EszigEidServiceNoSaml(NameValueCollection sessionInfo) { address = sessionInfo?["EszigUrl"]; }
 
         public string VastagKliensRequest(string sessionId, string eesztUser, string userName, string clientUserId, string organizationId)
         {
-            if (string.IsNullOrEmpty(address)) throw new EesztException("NO_ESZIG_URL", "A munkamenetben nincs eSzig cím (" + SessionKey + ").");
+            if (string.IsNullOrEmpty(address)) throw new EesztException("NO_ESZIG_URL", "A munkamenetben nincs eSzig cím (EszigUrl).");
             return address + (address.Contains("?") ? "&" : "?") + "sessionId=" + Uri.EscapeDataString(sessionId ?? "") + "&eesztUser=" + Uri.EscapeDataString(eesztUser ?? "") +
                 "&userName=" + Uri.EscapeDataString(userName ?? "") + "&clientUserId=" + Uri.EscapeDataString(clientUserId ?? "") + "&organizationId=" + Uri.EscapeDataString(organizationId ?? "");
         }

@@ -15,8 +15,9 @@ namespace Eeszt.Tor
     {
         private class Entry { public string Group, Id, Name; public int Version; public DateTime Changed; }
 
+        // read from beside the stand-in's own assembly (CodeBase: where it was loaded from, also when shadow-copied)
         private static readonly Lazy<List<Entry>> Entries = new Lazy<List<Entry>>(() =>
-            File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eeszt-torzs.csv"), System.Text.Encoding.UTF8).Skip(1)
+            File.ReadAllLines(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Entry).Assembly.CodeBase).LocalPath), "eeszt-torzs.csv"), System.Text.Encoding.UTF8).Skip(1)
                 .Select(l => l.Split(';'))
                 .Select(f => new Entry { Group = f[0], Id = f[1], Version = int.Parse(f[2]), Changed = DateTime.ParseExact(f[3], "yyyy-MM-dd", CultureInfo.InvariantCulture), Name = f[4] })
                 .ToList());

@@ -1,7 +1,7 @@
 // Stand-in for the PDF Clown library (org.pdfclown.*), which no registry here serves: only the types and
 // members that MainPDFFunc names. PDF reading and writing are handed on to PDFsharp; the embedded-files
 // name tree, file specifications, file-attachment annotations, the content scanner and font decoding
-// (simple fonts by their encoding, composite fonts by their ToUnicode map) are done here over its objects.
+// (simple fonts by their encoding and its differences, composite fonts by their ToUnicode map) are done here over its objects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,7 +41,7 @@ namespace org.pdfclown.bytes
 
 namespace org.pdfclown.files
 {
-    public enum SerializationModeEnum { Standard, Incremental }
+    public enum SerializationModeEnum { Standard }
 
     public class File : IDisposable
     {
@@ -78,9 +78,8 @@ namespace org.pdfclown.objects
 
     public class PdfString
     {
+        internal readonly string Value;
         public PdfString(string value) { Value = value; }
-        public string Value { get; }
-        public override string ToString() => Value;
     }
 
     public class Buffer
@@ -218,11 +217,7 @@ namespace org.pdfclown.documents.fileSpecs
             Dictionary.Elements["/EF"] = ef;
         }
 
-        public string Description
-        {
-            get => Dictionary.Elements.GetString("/Desc");
-            set => Dictionary.Elements["/Desc"] = new PdfSharp.Pdf.PdfString(value, PdfStringEncoding.Unicode);
-        }
+        public string Description { set => Dictionary.Elements["/Desc"] = new PdfSharp.Pdf.PdfString(value, PdfStringEncoding.Unicode); }
 
         public EmbeddedFile EmbeddedFile => new EmbeddedFile(Dictionary.Elements.GetDictionary("/EF").Elements.GetDictionary("/F"));
 
@@ -234,7 +229,7 @@ namespace org.pdfclown.documents.interaction.annotations
 {
     public class FileAttachment
     {
-        public enum IconTypeEnum { Graph, PushPin, Paperclip, Tag }
+        public enum IconTypeEnum { PushPin }
 
         private readonly PdfDictionary dictionary;
 
@@ -296,7 +291,15 @@ namespace org.pdfclown.documents.contents.fonts
         internal Font(PdfDictionary font)
         {
             if (font.Elements.GetName("/Subtype") == "/Type0") codeLength = 2;
-            if (font.Elements.GetName("/Encoding") == "/MacRomanEncoding") encoding = Encoding.GetEncoding(10000);
+            // /Encoding is a name, or a dictionary of a /BaseEncoding and /Differences: codes that name their glyphs
+            var encodingEntry = font.Elements["/Encoding"];
+            var encodingDictionary = (encodingEntry is PdfReference reference ? reference.Value : encodingEntry) as PdfDictionary;
+            string baseEncoding = encodingDictionary != null ? encodingDictionary.Elements.GetName("/BaseEncoding") : font.Elements.GetName("/Encoding");
+            if (baseEncoding == "/MacRomanEncoding") encoding = Encoding.GetEncoding(10000);
+            int next = 0;
+            foreach (var item in encodingDictionary?.Elements.GetArray("/Differences")?.Elements ?? Enumerable.Empty<PdfItem>())
+                if (item is PdfInteger code) next = code.Value;
+                else if (item is PdfName glyph) toUnicode[next++] = UglyToad.PdfPig.Fonts.GlyphList.AdobeGlyphList.NameToUnicode(glyph.Value.Substring(1));
             var cmap = font.Elements.GetDictionary("/ToUnicode");
             if (cmap == null) return;
             string text = Encoding.ASCII.GetString(cmap.Stream.UnfilteredValue);

@@ -46,7 +46,7 @@ namespace Spire.Doc
             {
                 if (child.NodeType == HtmlNodeType.Text)
                 {
-                    var text = Regex.Replace(HtmlEntity.DeEntitize(child.InnerText), @"\s+", " ");
+                    var text = Regex.Replace(System.Net.WebUtility.HtmlDecode(child.InnerText), @"\s+", " ");
                     if (current.Count == 0 || current.Last().Text.EndsWith(" ") || current.Last().Text.EndsWith("\t")) text = text.TrimStart();
                     if (text.Length > 0) current.Add(new Run { Text = text, Bold = bold, Italic = italic, Underline = underline });
                     continue;
@@ -55,7 +55,8 @@ namespace Spire.Doc
                 string name = child.Name.ToLowerInvariant();
                 if (Skipped.Contains(name)) continue;
                 if (name == "br") { EndParagraph(true); continue; }
-                if ((name == "td" || name == "th") && current.Count > 0) current.Add(new Run { Text = "\t" });
+                // each cell after the first of its row begins with a tab
+                if ((name == "td" || name == "th") && node.ChildNodes.TakeWhile(n => n != child).Any(n => n.Name == "td" || n.Name == "th")) current.Add(new Run { Text = "\t" });
                 bool block = Blocks.Contains(name);
                 if (block) EndParagraph(false);
                 Walk(child, bold || name == "b" || name == "strong" || Regex.IsMatch(name, "^h[1-6]$"),
