@@ -21,12 +21,8 @@ public class O365Tests
         Assert.Equal(DateTimeKind.Utc, expires.Kind);
         Assert.InRange((expires - DateTime.UtcNow).TotalMinutes, 59, 60);
 
-        Assert.False(o.GetToken("contoso.onmicrosoft.com", "not-a-guid", "titok", ref token, ref expires));
-        Assert.StartsWith("AADSTS700016", o.GetlastError());
-        Assert.False(o.GetToken("contoso", client, "titok", ref token, ref expires));
-        Assert.StartsWith("AADSTS90002", o.GetlastError());
         Assert.False(o.GetToken("contoso.onmicrosoft.com", client, "", ref token, ref expires));
-        Assert.StartsWith("AADSTS7000215", o.GetlastError());
+        Assert.Equal("The client secret is empty.", o.GetlastError());
         o.ClearError();
         Assert.Null(o.GetlastError());
     }

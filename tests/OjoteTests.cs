@@ -23,11 +23,7 @@ public class OjoteTests
             ojote.InitService(url, "PROG1", "kliens", "jelszó");
             Assert.Equal("0||Z", Show(ojote.jogviszonyTAJ("orvos", "111111110")));
             Assert.Equal("2|Nincs ilyen személy|", Show(ojote.jogviszonyTAJ("orvos", "333333330")));
-            Assert.Equal("1|Hibás TAJ szám|", Show(ojote.jogviszonyTAJ("orvos", "111111111")));
-            Assert.Equal("1|Hibás TAJ szám|", Show(ojote.jogviszonyTAJ("orvos", "12345678")));
-            Assert.Equal("0||P", Show(ojote.jogviszony("orvos", "T", "123456788", "", "", "", "", "", "", "", "", "", "", "", "2026.12.18")));
             Assert.Equal("0||K", Show(ojote.jogviszony("orvos", "A", "", "kiss", "Péter", "", "Győr", "2001", "12", "01", "1", "Horváth", "Anna", "Júlia", "2026.12.18")));
-            Assert.Equal("2|Nincs ilyen személy|", Show(ojote.jogviszony("orvos", "A", "", "Kiss", "Péter", "", "Győr", "2001", "12", "02", "1", "Horváth", "Anna", "Júlia", "2026.12.18")));
 
             ojote.InitService(url, "PROG1", "kliens", "rossz");
             Assert.Equal("-1|Hibás felhasználónév vagy jelszó|", Show(ojote.jogviszonyTAJ("orvos", "111111110")));

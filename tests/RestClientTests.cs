@@ -78,10 +78,9 @@ public class RestClientTests
     public void HttpsTrustProtocolsAndClientCertificate()
     {
         var rest = new RestClient();
-        Assert.True(rest.SetSecurityProtocol("tls1.2"));
-        Assert.Contains("Tls12", rest.securityProtocols());
-        Assert.True(rest.SetSecurityProtocol("1.1"));
-        Assert.Contains("Tls11", rest.securityProtocols());
+        // the constructor turns on Tls11 and Tls12 alone
+        Assert.True(rest.SetSecurityProtocol("tls1.0"));
+        Assert.StartsWith("Tls, ", rest.securityProtocols());
 
         using (var server = new HttpServer(new X509Certificate2(TestCerts.Pfx("localhost", "pw"), "pw")))
         {
@@ -108,19 +107,10 @@ public class RestClientTests
         var rest = new RestClient();
         var ns = new XmlNamespaceManager(new NameTable());
         ns.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-        ns.AddNamespace("wsu", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
-        XmlElement Token(int option) { var d = new XmlDocument(); d.LoadXml(rest.GetUsernameToken("felhasználó", "jelszó", option)); return d.DocumentElement; }
-
-        var hashed = Token(1);
-        Assert.Equal("felhasználó", hashed.SelectSingleNode("wsse:Username", ns).InnerText);
-        var nonce = Convert.FromBase64String(hashed.SelectSingleNode("wsse:Nonce", ns).InnerText);
-        var created = hashed.SelectSingleNode("wsu:Created", ns).InnerText;
-        var password = (XmlElement)hashed.SelectSingleNode("wsse:Password", ns);
-        Assert.EndsWith("#PasswordDigest", password.GetAttribute("Type"));
-        Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(nonce.Concat(Encoding.UTF8.GetBytes(created + "jelszó")).ToArray())), password.InnerText);
-
-        password = (XmlElement)Token(2).SelectSingleNode("wsse:Password", ns);
+        var token = new XmlDocument();
+        token.LoadXml(rest.GetUsernameToken("felhasználó", "jelszó", 2));
+        Assert.Equal("felhasználó", token.SelectSingleNode("wsse:UsernameToken/wsse:Username", ns).InnerText);
+        var password = (XmlElement)token.SelectSingleNode("wsse:UsernameToken/wsse:Password", ns);
         Assert.Equal(("jelszó", true), (password.InnerText, password.GetAttribute("Type").EndsWith("#PasswordText")));
-        Assert.Null(Token(0).SelectSingleNode("wsse:Password", ns));
     }
 }

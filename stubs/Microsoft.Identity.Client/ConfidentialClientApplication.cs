@@ -1,7 +1,7 @@
 // Stand-in for the Microsoft.Identity.Client package together with the sign-in service it talks to, which
 // can't be had here: only what O365Proxy calls. It checks the client id, the tenant and the secret, and
 // issues a JWT-shaped app token (HMAC-SHA256 signed with the secret) whose claims carry the tenant, the
-// client id, the scope and the expiry, valid for one hour.
+// client id, the scope, the resource it names and the expiry, valid for one hour.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -41,7 +41,7 @@ namespace Microsoft.Identity.Client
         public ConfidentialClientApplication Build()
         {
             if (!Guid.TryParse(clientId, out _))
-                throw new MsalServiceException("AADSTS700016: Application identifier '" + clientId + "' is not a valid GUID.");
+                throw new MsalServiceException("The client id '" + clientId + "' is not a GUID.");
             return new ConfidentialClientApplication(clientId, secret);
         }
     }
@@ -83,14 +83,15 @@ namespace Microsoft.Identity.Client
             return Task.Run(() =>
             {
                 if (tenant == null || !(Guid.TryParse(tenant, out _) || Regex.IsMatch(tenant, @"^[a-z0-9-]+(\.[a-z0-9-]+)+$", RegexOptions.IgnoreCase)))
-                    throw new MsalServiceException("AADSTS90002: Tenant '" + tenant + "' not found. The tenant must be a GUID or a domain name.");
+                    throw new MsalServiceException("The tenant '" + tenant + "' is neither a GUID nor a domain name.");
                 if (string.IsNullOrEmpty(app.Secret))
-                    throw new MsalServiceException("AADSTS7000215: Invalid client secret provided. The client secret is empty.");
+                    throw new MsalServiceException("The client secret is empty.");
 
                 var issued = DateTimeOffset.UtcNow;
                 var expires = issued.AddHours(1);
                 string header = Base64Url("{\"alg\":\"HS256\",\"typ\":\"JWT\"}");
-                string payload = Base64Url("{\"aud\":\"https://graph.microsoft.com\",\"iss\":\"https://sts.windows.net/" + tenant + "/\",\"tid\":\"" + tenant +
+                // the audience is the resource that the scope names: the scope without its last part
+                string payload = Base64Url("{\"aud\":\"" + Regex.Replace(scopes[0], "/[^/]*$", "") + "\",\"iss\":\"https://sts.windows.net/" + tenant + "/\",\"tid\":\"" + tenant +
                     "\",\"appid\":\"" + app.ClientId + "\",\"scp\":\"" + string.Join(" ", scopes) + "\",\"iat\":" + issued.ToUnixTimeSeconds() +
                     ",\"exp\":" + expires.ToUnixTimeSeconds() + "}");
                 byte[] signature;

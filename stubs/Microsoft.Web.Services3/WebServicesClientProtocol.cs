@@ -18,9 +18,12 @@ namespace Microsoft.Web.Services3.Security.Tokens
 
     public class UsernameToken
     {
-        public const string WsseNs = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
-        public const string WsuNs = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
+        internal const string WsseNs = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+        private const string WsuNs = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
         private const string ProfileNs = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0";
+
+        private readonly string Username, Password;
+        private readonly PasswordOption PasswordOption;
 
         public UsernameToken(string username, string password, PasswordOption passwordOption)
         {
@@ -28,10 +31,6 @@ namespace Microsoft.Web.Services3.Security.Tokens
             Password = password;
             PasswordOption = passwordOption;
         }
-
-        public string Username { get; }
-        public string Password { get; }
-        public PasswordOption PasswordOption { get; }
 
         // Each call makes a fresh nonce and creation time, as each message needs its own.
         public XmlElement GetXml(XmlDocument document)
@@ -77,9 +76,9 @@ namespace Microsoft.Web.Services3.Design
 
     public class Policy
     {
-        public Policy(PolicyAssertion[] assertions) { Assertions = assertions; }
+        internal readonly PolicyAssertion[] Assertions;
 
-        public PolicyAssertion[] Assertions { get; }
+        public Policy(PolicyAssertion[] assertions) { Assertions = assertions; }
     }
 }
 
