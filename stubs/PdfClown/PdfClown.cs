@@ -292,8 +292,7 @@ namespace org.pdfclown.documents.contents.fonts
         {
             if (font.Elements.GetName("/Subtype") == "/Type0") codeLength = 2;
             // /Encoding is a name, or a dictionary of a /BaseEncoding and /Differences: codes that name their glyphs
-            var encodingEntry = font.Elements["/Encoding"];
-            var encodingDictionary = (encodingEntry is PdfReference reference ? reference.Value : encodingEntry) as PdfDictionary;
+            var encodingDictionary = font.Elements.GetObject("/Encoding") as PdfDictionary;
             string baseEncoding = encodingDictionary != null ? encodingDictionary.Elements.GetName("/BaseEncoding") : font.Elements.GetName("/Encoding");
             if (baseEncoding == "/MacRomanEncoding") encoding = Encoding.GetEncoding(10000);
             int next = 0;
