@@ -166,7 +166,7 @@ namespace MainProxy
                 try
                 {
                     StartSession(session);                  
-                    session.ExecuteCommand(command);
+                    session.ExecuteCommand(command).Check();
                     return true;
                 }
                 catch (WinSCP.SessionException ex)

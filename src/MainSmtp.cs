@@ -43,12 +43,22 @@ namespace MainProxy
         public int SendMail(string from, string fromDisplayName, string to, string cc, string bcc, string subject, bool htmlmail, string body, string[] attachment)
         {
             Collection<Attachment> attachments = new Collection<Attachment>();
-            foreach (string att in attachment)
+            try
             {
-                attachments.Add(new Attachment(att));
-            }
+                foreach (string att in attachment ?? new string[0])
+                {
+                    attachments.Add(new Attachment(att));
+                }
 
-            return sendMail(from, fromDisplayName, to, cc, bcc, subject, htmlmail, body, attachments);
+                return sendMail(from, fromDisplayName, to, cc, bcc, subject, htmlmail, body, attachments);
+            }
+            finally
+            {
+                foreach (Attachment att in attachments)
+                {
+                    att.Dispose();
+                }
+            }
         }
 
         public int SendMailMessage(MainSmtpMessage message)
@@ -76,7 +86,7 @@ namespace MainProxy
                     {
                         throw new ArgumentException("Legalább egy címzettnek lennie kell!", "to");
                     }
-                    if (subject.Length == 0 && body.Length == 0)
+                    if (subject.Length == 0 && body.Length == 0 && (attachments == null || attachments.Count == 0))
                     {
                         throw new ArgumentException("Üres email tárgy/szöveg/kapcsolt fájl", "subject");
                     }

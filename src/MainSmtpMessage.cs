@@ -77,6 +77,10 @@ namespace MainProxy
 
         public void RemoveAttachments()
         {
+            foreach (Attachment att in Attachments)
+            {
+                att.Dispose();
+            }
             Attachments.Clear();
         }
     }

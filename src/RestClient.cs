@@ -21,13 +21,16 @@ namespace MainProxy
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
         }
 
+        private RemoteCertificateValidationCallback certificateValidationCallback;
+
         public void SetIgnorePolicyErrors(bool ignore)
         {
             // https://stackoverflow.com/questions/34024137/dotnet-framework-and-mozilla-policy-error
-            ServicePointManager.ServerCertificateValidationCallback = null;
+            // only this client's requests, not the whole process
+            certificateValidationCallback = null;
             if (ignore)
             {
-                ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => { return true; };
+                certificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }        
         }
 
@@ -180,6 +183,7 @@ namespace MainProxy
                     request.Timeout = Timeout;
                 }
 
+                request.ServerCertificateValidationCallback = certificateValidationCallback;
                 request.Method = method.ToString();
                 if (headerKeys != null && headerValues != null)
                 {
@@ -271,7 +275,7 @@ namespace MainProxy
                 responseHeaders = response.Headers.ToString();
                 this.LastHttpStatusCode = (int)response.StatusCode;
                 this.LastHttpStatusDescription = response.StatusDescription;
-                if(response.StatusCode != HttpStatusCode.OK)
+                if((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
                 {
                     throw new ApplicationException(string.Format("{0} request failed! HTTP status: {1}", fullUri, response.StatusCode));
                 }

@@ -103,6 +103,8 @@ public class FtpTests : IClassFixture<FtpServers>
         Assert.Equal(0, ftp.FileExists("in/b.bin"));
         Assert.True(ftp.ExecuteCommand("MKD made-by-command"));
         Assert.True(Directory.Exists(Path.Combine(servers.FtpRoot, "made-by-command")));
+        Assert.False(ftp.ExecuteCommand("MKD made-by-command"));
+        Assert.StartsWith("550", ftp.GetlastError());
     }
 
     [Fact]

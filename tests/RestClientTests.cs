@@ -93,6 +93,10 @@ public class RestClientTests
             rest.SetCertificateKeyBinary(TestCerts.Pfx("kliens", "titok"), "titok");
             Assert.StartsWith("GET / ", Encoding.UTF8.GetString(rest.Get("")));
             Assert.Equal("CN=kliens", server.ClientCertificate);
+            var other = new RestClient();
+            other.SetEndPoint(server.Url);
+            Assert.Empty(other.Get(""));
+            Assert.True(other.HasError);
 
             rest.SetCertificateKeyBinary(TestCerts.Pfx("kliens", "titok"), "rossz");
             Assert.Empty(rest.Get(""));

@@ -72,7 +72,7 @@ public class SmtpTests
             Assert.StartsWith("Üres email tárgy/szöveg/kapcsolt fájl", smtp.GetlastError());
             Assert.Equal(-3, smtp.SendSingleMail("a@x.test", "", "refused@x.test", "s", false, "b", none));
             Assert.NotEmpty(smtp.GetlastError());
-            Assert.Equal(1, smtp.SendSingleMail("a@x.test", "", "b@x.test", "only subject", false, "", none));
+            Assert.Equal(1, smtp.SendSingleMail("a@x.test", "", "b@x.test", "only subject", false, "", null));
             Assert.Equal("<b@x.test>", server.Mails.Single().To.Single());
         }
         using (var silent = new SmtpServer(silent: true))

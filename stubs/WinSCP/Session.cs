@@ -101,6 +101,11 @@ namespace WinSCP
         public string ErrorOutput { get; internal set; }
         public int ExitCode { get; internal set; }
         public bool IsSuccess => ExitCode == 0;
+
+        public void Check()
+        {
+            if (!IsSuccess) throw new SessionException(string.IsNullOrEmpty(ErrorOutput) ? Output : ErrorOutput);
+        }
     }
 
     public class Session : IDisposable
