@@ -82,7 +82,7 @@ namespace MainProxy
             {
                 if (Clipboard.ContainsImage())
                 {
-                    var img = Clipboard.GetImage();
+                    using (var img = Clipboard.GetImage())
                     using (var ms = new MemoryStream())
                     {
                         img.Save(ms, ImageFormat.Jpeg);
@@ -403,11 +403,11 @@ namespace MainProxy
                 }
                 else if (nameTrimmed == "UTF-16" || nameTrimmed == "UTF16" || nameTrimmed == "UNICODE")
                 {
-                    return withBom ? new UnicodeEncoding(bigEndian: true, byteOrderMark: true) : new UnicodeEncoding(bigEndian: true, byteOrderMark: false);
+                    return withBom ? new UnicodeEncoding(bigEndian: false, byteOrderMark: true) : new UnicodeEncoding(bigEndian: false, byteOrderMark: false);
                 }
                 else if (nameTrimmed == "UTF-32" || nameTrimmed == "UTF32")
                 {
-                    return withBom ? new UTF32Encoding(bigEndian: true, byteOrderMark: true) : new UTF32Encoding(bigEndian: true, byteOrderMark: false);
+                    return withBom ? new UTF32Encoding(bigEndian: false, byteOrderMark: true) : new UTF32Encoding(bigEndian: false, byteOrderMark: false);
                 }
                 else if (nameTrimmed == "ANSI")
                 {
@@ -459,7 +459,8 @@ namespace MainProxy
                                 inQuotes = true;
                             }
 
-                            firstChar = false;
+                            // an empty field: the next character starts a field too
+                            firstChar = value == separator;
                         }
                         else if (inQuotes)
                         {

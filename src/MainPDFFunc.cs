@@ -37,9 +37,10 @@ namespace MainProxy
 		/// <returns>True a sikeres kiolvasás esetn, ellenkező esetben false.</returns>
 		public bool TEXTFromPDF(string pdfFileName, ref string pdfText, ref string errMsg)
 		{
+			File file = null;
 			try
 			{
-				File file = new File(pdfFileName);
+				file = new File(pdfFileName);
 				pdfText = "";
 				foreach (Page page in file.Document.Pages)
 				{
@@ -52,6 +53,7 @@ namespace MainProxy
 			}
 			catch (Exception e)
 			{
+				file?.Dispose();
 				errMsg = e.ToString();
 				return false;
 			}
@@ -67,9 +69,10 @@ namespace MainProxy
 		public int XMLFromPDF(string pdfFileName, ref string xml, ref string errMsg)
 		{
 			int sikeres = 1;
+			File file = null;
 			try
 			{
-				File file = new File(pdfFileName);
+				file = new File(pdfFileName);
 				Document document = file.Document;
 
 				// Get the default container for embedded files.
@@ -96,6 +99,7 @@ namespace MainProxy
 			}
 			catch (Exception e)
 			{
+				file?.Dispose();
 				errMsg = e.ToString();
 				sikeres = -1;
 			}
@@ -114,9 +118,10 @@ namespace MainProxy
 		public bool XmlToPDF(string pdfFileName, string xml, string attachFileName, string attachFileDesc, ref string errMsg)
 		{
 			bool sikeres = true;
+			File file = null;
 			try
 			{
-				File file = new File(pdfFileName);
+				file = new File(pdfFileName);
 				Document document = file.Document;
 
 				if (document.Names == null)
@@ -158,6 +163,7 @@ namespace MainProxy
 			}
 			catch (Exception e)
 			{
+				file?.Dispose();
 				errMsg = e.ToString();
 				sikeres = false;
 			}

@@ -476,13 +476,13 @@ namespace MainProxy
             if (normalized == "UTF-8" || normalized == "UTF8")
                 return withBom ? new UTF8Encoding(true) : new UTF8Encoding(false);
 
-            // UTF-16 (big endian)
+            // UTF-16 (little endian)
             if (normalized == "UTF-16" || normalized == "UTF16" || normalized == "UNICODE")
-                return withBom ? new UnicodeEncoding(true, true) : new UnicodeEncoding(true, false);
+                return withBom ? new UnicodeEncoding(false, true) : new UnicodeEncoding(false, false);
 
             // UTF-32
             if (normalized == "UTF-32" || normalized == "UTF32")
-                return withBom ? new UTF32Encoding(true, true) : new UTF32Encoding(true, false);
+                return withBom ? new UTF32Encoding(false, true) : new UTF32Encoding(false, false);
 
             // ANSI Windows default code page (pl. cp1250CE, cp1252 Nyg-E)
             if (normalized == "ANSI")
@@ -539,7 +539,7 @@ namespace MainProxy
                         if (c == InputFieldWrapper[0])
                         {
                             // 1st char of a 2 char escape sequence
-                            if (inCharPos + 1 < line.Length && line[inCharPos + 1] == '"')
+                            if (inCharPos + 1 < line.Length && line[inCharPos + 1] == InputFieldWrapper[0])
                                 inCharPos++; // skip the 2nd char of the escape sequence
                             else
                                 inQuotes = false; // 1 char escape sequence
@@ -600,11 +600,11 @@ namespace MainProxy
                     }
                     continue;
                 }
-                else if (c == '"')
+                else if (c == quote)
                 {
-                    if (inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                    if (inQuotes && i + 1 < line.Length && line[i + 1] == quote)
                     {
-                        sb.Append('"'); // 2 db kell J238"J3434"Y1717
+                        sb.Append(quote); // 2 db kell J238"J3434"Y1717
                         i++;
                     }
                     else if (inQuotes)
@@ -614,7 +614,7 @@ namespace MainProxy
                     }
                     else
                     {
-                        sb.Append('"');
+                        sb.Append(quote);
                     }
 
                     continue;

@@ -12,16 +12,18 @@ namespace MainProxy
     {
         public bool selectFolder(string description, ref string path)
         {
-            FolderBrowserDialog fbd = new FolderBrowserDialog();
-            fbd.Description = description;
-            fbd.SelectedPath = path;
-
-            if(fbd.ShowDialog() == DialogResult.OK)
+            using (FolderBrowserDialog fbd = new FolderBrowserDialog())
             {
-                path = fbd.SelectedPath;
-                return true;                
+                fbd.Description = description;
+                fbd.SelectedPath = path;
+
+                if(fbd.ShowDialog() == DialogResult.OK)
+                {
+                    path = fbd.SelectedPath;
+                    return true;                
+                }
+                return false;
             }
-            return false;
             
         }
       

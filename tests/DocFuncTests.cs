@@ -71,11 +71,11 @@ public class DocFuncTests
     public void DelimitedFileIsConvertedBetweenSeparatorsAndEncodings()
     {
         var d = new DocFunc();
-        var input = FileTests.Temp("in.csv", Encoding.GetEncoding(1250).GetBytes("a;\"b,c\";\"d\"\"e\"\r\n\"f\r\ng\";ő\r\n"));
+        var input = FileTests.Temp("in.csv", Encoding.GetEncoding(1250).GetBytes("a;\"b,c\";\"d\"\"e\"\r\n\"f\r\ng\";ő\r\nh;;\"i\r\nj\"\r\n"));
         Assert.True(d.DelimitedFileConverter(input, input + ".out", ";", ",", "1250", 1250, "UTF-8", true, "\n", "?"));
-        Assert.Equal(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("a,\"b,c\",\"d\"\"e\"\n\"f\ng\",ő\n")), File.ReadAllBytes(input + ".out"));
+        Assert.Equal(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("a,\"b,c\",\"d\"\"e\"\n\"f\ng\",ő\nh,,\"i\nj\"\n")), File.ReadAllBytes(input + ".out"));
         Assert.True(d.DelimitedFileConverter(input, input + ".out", ";", "\t", "ANSI", 1250, "UTF-16", false, "\r\n", "?"));
-        Assert.Equal(new UnicodeEncoding(true, false).GetBytes("a\tb,c\t\"d\"\"e\"\r\n\"f\ng\"\tő\r\n"), File.ReadAllBytes(input + ".out"));
+        Assert.Equal(new UnicodeEncoding(false, false).GetBytes("a\tb,c\t\"d\"\"e\"\r\n\"f\ng\"\tő\r\nh\t\t\"i\nj\"\r\n"), File.ReadAllBytes(input + ".out"));
         Assert.False(d.DelimitedFileConverter(input, input + ".out", ";;", ",", "1250", 1250, "UTF-8", true, "\n", "?"));
         Assert.NotEmpty(d.GetlastError());
     }

@@ -53,6 +53,11 @@ public class FileTests
         s.GetNextRows(5, ref lines);
         Assert.Equal("ár\tő", lines);
         s.Dispose();
+        s = new DelimitedFileSession { InputEncodingName = "UTF-16" };
+        s.OpenFile(Temp("u16.csv", Encoding.Unicode.GetBytes("ő;x")));
+        s.GetNextRows(5, ref lines);
+        Assert.Equal("ő\tx", lines);
+        s.Dispose();
     }
 
     [Fact]
