@@ -242,14 +242,21 @@ public class MainXlsx
         var strings = document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault()?.SharedStringTable.Elements<SharedStringItem>().ToArray();
         StringBuilder sb = new StringBuilder();
         List<uint> DateStyles = getDateStyles(document);
-        // When no range is given, the sheet dimension is used.
+        // When no range is given, the sheet dimension is used; without one, every row and the columns that hold cells.
         if (rangeRef == "")
-            rangeRef = workSheet.SheetDimension.Reference;
+            rangeRef = workSheet.SheetDimension?.Reference;
         int firstRowNum = 0;
         int lastRowNum = 0;
         int firstColNum = 0;
         int lastColNum = 0;
-        range2Numbers(rangeRef, ref firstRowNum, ref lastRowNum, ref firstColNum, ref lastColNum);
+        if (rangeRef != null)
+            range2Numbers(rangeRef, ref firstRowNum, ref lastRowNum, ref firstColNum, ref lastColNum);
+        else {
+            var columns = workSheet.Descendants<Cell>().Where(c => c.CellReference != null).Select(c => cellReference(c.CellReference).Item1).DefaultIfEmpty(0);
+            firstColNum = columns.Min();
+            lastColNum = columns.Max();
+            lastRowNum = int.MaxValue;
+        }
         foreach (Row row in workSheet.Descendants<Row>().Where(r =>
             (
               (r.RowIndex.Value >= firstRowNum) && (r.RowIndex.Value <= lastRowNum))
@@ -257,8 +264,10 @@ public class MainXlsx
           ) {
           bool isFirstCellInRow = true;
           int curColNum = firstColNum;
+          int cellColNum = 0;
           foreach (Cell cell in row) {
-            int cellColNum = cellReference(cell.CellReference).Item1;
+            // a cell without a reference stands right of the one before it
+            cellColNum = cell.CellReference == null ? cellColNum + 1 : cellReference(cell.CellReference).Item1;
             if (cellColNum < firstColNum) continue;
             if (cellColNum > lastColNum) break;
             if (isFirstCellInRow) {
@@ -322,8 +331,10 @@ public class MainXlsx
     private static List<UInt32> getDateStyles(SpreadsheetDocument document) {
       var uriPartDictionary = buildUriPartDictionary(document);
       var list = new List<UInt32>();
-      var cellFormats = ((WorkbookStylesPart)uriPartDictionary["/xl/styles.xml"]).Stylesheet.CellFormats;
-      var numberingFormats = document.WorkbookPart.WorkbookStylesPart.Stylesheet.NumberingFormats;
+      var cellFormats = uriPartDictionary.Values.OfType<WorkbookStylesPart>().FirstOrDefault()?.Stylesheet.CellFormats;
+      var numberingFormats = document.WorkbookPart.WorkbookStylesPart?.Stylesheet.NumberingFormats;
+      if (cellFormats == null) // no styles part: no date styles
+        return list;
       string formatCode;
       UInt32 n = 0;
       foreach (var cellFormatElement in cellFormats) {
@@ -409,7 +420,7 @@ public class MainXlsx
       if (string.IsNullOrEmpty(cellReference))
         return 0;
       int columnIndex = 0;
-      string columnName = cellReference;
+      string columnName = cellReference.Replace("$", "").ToUpperInvariant();
       for (int i = 0; i < columnName.Length; i++) {
         char c = columnName[i];
         if (!char.IsLetter(c))

@@ -340,7 +340,7 @@ namespace MainProxy
         {
             if (rangeRef == "")
             {
-                rangeRef = getWorkSheetFromId(document, sheet.Id).SheetDimension.Reference;
+                rangeRef = getWorkSheetFromId(document, sheet.Id).SheetDimension?.Reference;
             }
 
             int firstRowNum = 0;
@@ -349,7 +349,17 @@ namespace MainProxy
             int startColumn = 0;
             int endColumn = 0;
 
-            range2Numbers(rangeRef, ref  firstRowNum, ref  lastRowNum, ref startColumn, ref endColumn);
+            if (rangeRef != null)
+            {
+                range2Numbers(rangeRef, ref  firstRowNum, ref  lastRowNum, ref startColumn, ref endColumn);
+            }
+            else
+            {   // no dimension: every row, and the columns that hold cells
+                var columns = getWorkSheetFromId(document, sheet.Id).Descendants<Cell>().Where(c => c.CellReference != null).Select(c => cellReference(c.CellReference).Item1).DefaultIfEmpty(0);
+                startColumn = columns.Min();
+                endColumn = columns.Max();
+                lastRowNum = int.MaxValue;
+            }
 
             return getSheet2TabText(document, sheet,  firstRowNum,  lastRowNum, startColumn, endColumn,rowindex);
         }
@@ -376,10 +386,12 @@ namespace MainProxy
                 bool StartRow = true;
 
                 int col = startColumn;
+                int colindex = 0;
 
                 foreach (Cell c in rRow)
                 {
-                    var colindex = cellReference(c.CellReference).Item1;
+                    // a cell without a reference stands right of the one before it
+                    colindex = c.CellReference == null ? colindex + 1 : cellReference(c.CellReference).Item1;
                     if (colindex >= startColumn)
                     {
 
@@ -480,8 +492,12 @@ namespace MainProxy
         {
            var uriPartDictionary = buildUriPartDictionary(document);
             var list = new List<uint>();
-            var XcellFormats = ((WorkbookStylesPart)uriPartDictionary["/xl/styles.xml"]).Stylesheet.CellFormats;
-            var numberingFormats = document.WorkbookPart.WorkbookStylesPart.Stylesheet.NumberingFormats;
+            var XcellFormats = uriPartDictionary.Values.OfType<WorkbookStylesPart>().FirstOrDefault()?.Stylesheet.CellFormats;
+            var numberingFormats = document.WorkbookPart.WorkbookStylesPart?.Stylesheet.NumberingFormats;
+            if (XcellFormats == null) // no styles part: no date styles
+            {
+                return list;
+            }
             uint i = 0;
             foreach (CellFormat XcellFormat in XcellFormats)
             {
@@ -580,7 +596,7 @@ namespace MainProxy
                 return 0;
             }
 
-            string colName = cellReference;
+            string colName = cellReference.Replace("$", "").ToUpperInvariant();
 
             int sum = 0;
             foreach (char c in colName)

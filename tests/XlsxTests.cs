@@ -38,6 +38,20 @@ public class XlsxTests
         return path;
     }
 
+    // One sheet without a dimension in a workbook without a styles part.
+    private static string MakeBareWorkbook()
+    {
+        var path = FileTests.Temp("bare.xlsx", null);
+        using (var doc = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook))
+        {
+            doc.AddWorkbookPart().Workbook = new Workbook(new Sheets());
+            AddSheet(doc, "Más", null, null, new Row(Number("B2", "1")) { RowIndex = 2 }, new Row(Number("C4", "2")) { RowIndex = 4 });
+        }
+        return path;
+    }
+
+    private const string BareSheet = "2\t1\r\n4\t\t2";
+
     private static void AddSheet(SpreadsheetDocument doc, string name, string dimension, Columns columns, params Row[] rows)
     {
         var part = doc.WorkbookPart.AddNewPart<WorksheetPart>();
@@ -77,6 +91,8 @@ public class XlsxTests
         Assert.Equal("2024-01-01 00:00:00.000\t2024-01-01 12:00:00.000\r\n7", data);
         Assert.Equal(-4, x.GetSheet2TabText(Book, 1, ref data, "B2:C3x"));
         Assert.Equal(-9, x.GetSheetInfo(Book, 4, ref name, ref range));
+        Assert.Equal(1, x.GetSheet2TabText(MakeBareWorkbook(), 1, ref data));
+        Assert.Equal(BareSheet, data);
     }
 
     [Fact]
@@ -139,6 +155,10 @@ public class XlsxTests
 
         Assert.Equal(1, s.CloseFile());
         Assert.Equal(0, s.CloseFile());
+        s.OpenFile(MakeBareWorkbook());
+        Assert.Equal(1, s.GetSheet2TabTextByRange(1, ref data));
+        Assert.Equal(BareSheet, data);
+        s.CloseFile();
         Assert.Equal(-9, s.OpenFile(FileTests.Temp("bad.xlsx", new byte[] { 1, 2, 3 })));
         Assert.Contains("FileFormatException", s.GetlastError());
     }
