@@ -52,6 +52,11 @@ namespace MainProxy
 
                 return sendMail(from, fromDisplayName, to, cc, bcc, subject, htmlmail, body, attachments);
             }
+            catch (Exception ex) // an attachment that can't be read
+            {
+                this.LastError = ex.Message;
+                return -1;
+            }
             finally
             {
                 foreach (Attachment att in attachments)

@@ -70,6 +70,8 @@ public class SmtpTests
             Assert.StartsWith("Legalább egy címzettnek lennie kell!", smtp.GetlastError());
             Assert.Equal(-1, smtp.SendSingleMail("a@x.test", "", "b@x.test", "", false, "", none));
             Assert.StartsWith("Üres email tárgy/szöveg/kapcsolt fájl", smtp.GetlastError());
+            Assert.Equal(-1, smtp.SendSingleMail("a@x.test", "", "b@x.test", "s", false, "b", new[] { "/nonexistent/file.txt" }));
+            Assert.Contains("file.txt", smtp.GetlastError());
             Assert.Equal(-3, smtp.SendSingleMail("a@x.test", "", "refused@x.test", "s", false, "b", none));
             Assert.NotEmpty(smtp.GetlastError());
             Assert.Equal(1, smtp.SendSingleMail("a@x.test", "", "b@x.test", "only subject", false, "", null));
