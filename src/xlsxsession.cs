@@ -338,9 +338,10 @@ namespace MainProxy
 
         private static string getSheet2TabText(SpreadsheetDocument document, Sheet sheet, string rangeRef, bool rowindex)
         {
+            var workSheet = getWorkSheetFromId(document, sheet.Id);
             if (rangeRef == "")
             {
-                rangeRef = getWorkSheetFromId(document, sheet.Id).SheetDimension?.Reference;
+                rangeRef = workSheet.SheetDimension?.Reference;
             }
 
             int firstRowNum = 0;
@@ -355,7 +356,7 @@ namespace MainProxy
             }
             else
             {   // no dimension: every row, and the columns that hold cells
-                var columns = getWorkSheetFromId(document, sheet.Id).Descendants<Cell>().Where(c => c.CellReference != null).Select(c => cellReference(c.CellReference).Item1).DefaultIfEmpty(0);
+                var columns = workSheet.Descendants<Cell>().Where(c => c.CellReference != null).Select(c => cellReference(c.CellReference).Item1).DefaultIfEmpty(0);
                 startColumn = columns.Min();
                 endColumn = columns.Max();
                 lastRowNum = int.MaxValue;
