@@ -214,17 +214,17 @@ namespace MainProxy
                 // So our replacement string will be based on whatever byte was unknown.
 
                 var hex = new StringBuilder();
-                var to = Encoding.GetEncoding(_codepage);
-                foreach (var i in bytesUnknown)
+                var fallbackEncoding = Encoding.GetEncoding(_codepage);
+                foreach (var b in bytesUnknown)
                 {
                     try
                     {
-                        var one = to.GetString(new byte[] { (byte)i });
-                        hex.Append(Char.IsControl(one[0]) ? string.Format(@"\x{0:X2}", i) : one);
+                        var one = fallbackEncoding.GetString(new byte[] { b });
+                        hex.Append(Char.IsControl(one[0]) ? string.Format(@"\x{0:X2}", b) : one);
                     }
                     catch
                     {
-                        hex.Append(string.Format(@"\x{0:X2}", i));
+                        hex.Append(string.Format(@"\x{0:X2}", b));
                     }
                 }
 

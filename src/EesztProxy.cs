@@ -444,14 +444,14 @@ namespace MainProxy
 
                 if (lastException is CommunicationException && lastException.InnerException is FaultException)
                 {
-                    var f1 = ((FaultException)lastException.InnerException);
-                    var mf1 = f1.CreateMessageFault();
+                    var fault = (FaultException)lastException.InnerException;
+                    var messageFault = fault.CreateMessageFault();
 
-                    code = mf1.Code.ToString();
-                    if (mf1.HasDetail)
+                    code = messageFault.Code.ToString();
+                    if (messageFault.HasDetail)
                     {
 
-                        detail = mf1.GetDetail<XElement>().ToString();
+                        detail = messageFault.GetDetail<XElement>().ToString();
                     } else
                     {
                         detail = "";

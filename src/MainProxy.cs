@@ -263,9 +263,9 @@ namespace MainProxy
 
             try
             {
-                CmsSignedData asd = new CmsSignedData(data);
+                CmsSignedData signedData = new CmsSignedData(data);
                 MemoryStream memoryStream = new MemoryStream();
-                asd.SignedContent.Write(memoryStream);
+                signedData.SignedContent.Write(memoryStream);
                 return memoryStream.ToArray();
             }
             catch (CmsException ex)

@@ -241,7 +241,7 @@ public class MainXlsx
         var workSheet = getWorkSheetFromId(document, (String)sheet.Id);
         var strings = document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault()?.SharedStringTable.Elements<SharedStringItem>().ToArray();
         StringBuilder sb = new StringBuilder();
-        List<uint> DateStyles = getDateStyles(document);
+        List<uint> dateStyles = getDateStyles(document);
         // When no range is given, the sheet dimension is used; without one, every row and the columns that hold cells.
         if (rangeRef == "")
             rangeRef = workSheet.SheetDimension?.Reference;
@@ -288,7 +288,7 @@ public class MainXlsx
               else if (cell.DataType != null && cell.DataType.Value == CellValues.SharedString) {
                   cellValue = strings[int.Parse(cell.CellValue.Text)].InnerText;
               }
-              else if (cell.StyleIndex != null && DateStyles.Contains((UInt32)cell.StyleIndex)  && !string.IsNullOrEmpty(cell.CellValue.Text)) {
+              else if (cell.StyleIndex != null && dateStyles.Contains((UInt32)cell.StyleIndex)  && !string.IsNullOrEmpty(cell.CellValue.Text)) {
                   double d;
                   if (double.TryParse(cell.CellValue.Text, NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out d)) {
                     try {

@@ -28,14 +28,14 @@ public class NavKobak
     byte[] keyByteArray = Encoding.UTF8.GetBytes(key);
     Array.Resize(ref keyByteArray, ((keyByteArray.Length + 7) / 8) * 8);
 
-    var cipherTextBytesWithSaltAndIv = Convert.FromBase64String(encodedExchangeToken);
+    var cipherTextBytes = Convert.FromBase64String(encodedExchangeToken);
 
     int keyBitStrength = 128;
 
     var symmetricKey = new RijndaelManaged() { KeySize = keyBitStrength, BlockSize = keyBitStrength, Key = keyByteArray, Mode = CipherMode.ECB, Padding = PaddingMode.None  };
     var decryptor = symmetricKey.CreateDecryptor();
 
-    var finalBytes = decryptor.TransformFinalBlock (cipherTextBytesWithSaltAndIv, 0, cipherTextBytesWithSaltAndIv.Length);
+    var finalBytes = decryptor.TransformFinalBlock (cipherTextBytes, 0, cipherTextBytes.Length);
     var outData = Encoding.UTF8.GetString(finalBytes);
     outData = outData.Replace(((Char)16), ' ').TrimEnd();
     return outData;

@@ -18,7 +18,7 @@ namespace MainProxy
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             try
             {
-                var endPoint = "https://graph.microsoft.com/.default";
+                var scope = "https://graph.microsoft.com/.default";
                 var confidentialApp = ConfidentialClientApplicationBuilder
                                     .Create(clientId)
                                     .WithClientSecret(clientSecret)
@@ -26,7 +26,7 @@ namespace MainProxy
 
                 var azureCloudInstance = AzureCloudInstance.AzurePublic;
 
-                var result = confidentialApp.AcquireTokenForClient(new[] { endPoint })
+                var result = confidentialApp.AcquireTokenForClient(new[] { scope })
                     .WithAuthority(azureCloudInstance, tenantId)
                     .ExecuteAsync()
                     .GetAwaiter()

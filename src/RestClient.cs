@@ -150,9 +150,9 @@ namespace MainProxy
 
         public string GetUsernameToken(string username, string password,int PasswordOption)
         {
-            UsernameToken _ut = new UsernameToken(username, password, (Microsoft.Web.Services3.Security.Tokens.PasswordOption)PasswordOption);
+            UsernameToken token = new UsernameToken(username, password, (Microsoft.Web.Services3.Security.Tokens.PasswordOption)PasswordOption);
             XmlDocument doc = new XmlDocument();
-            return _ut.GetXml(doc).OuterXml;
+            return token.GetXml(doc).OuterXml;
         }
 
         private byte[] CallRequest(string parameters, RestHttpVerb method, byte[] postData, string contentType,
@@ -325,11 +325,11 @@ namespace MainProxy
                 {
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
                     sb.AppendLine(LastError.ToString());
-                    Exception tmp = LastError.InnerException;
-                    while (tmp != null)
+                    Exception inner = LastError.InnerException;
+                    while (inner != null)
                     {
-                        sb.AppendLine(tmp.ToString());
-                        tmp = tmp.InnerException;
+                        sb.AppendLine(inner.ToString());
+                        inner = inner.InnerException;
                     }
                     return sb.ToString();
                 }

@@ -77,22 +77,22 @@ namespace MainProxy
 
         public static XmlDocument DeserializeXmlNode(this TextReader textReader, string rootName, string rootPropertyName)
         {
-            string str = "{" + JsonConvert.SerializeObject(rootPropertyName) + ":";
-            string str2 = "}";
-            using (TextReader reader = new StringReader(str).Concat(textReader).Concat(new StringReader(str2)))
+            string prefix = "{" + JsonConvert.SerializeObject(rootPropertyName) + ":";
+            string suffix = "}";
+            using (TextReader reader = new StringReader(prefix).Concat(textReader).Concat(new StringReader(suffix)))
             {
                 JsonSerializerSettings settings = new JsonSerializerSettings
                 {
                     Converters = { new XmlNodeConverter { DeserializeRootElementName = rootName } },
                     DateParseHandling = DateParseHandling.None
                 };
-                using (JsonTextReader reader2 = new JsonTextReader(reader)
+                using (JsonTextReader jsonReader = new JsonTextReader(reader)
                 {
                     CloseInput = false,
                     DateParseHandling = DateParseHandling.None
                 })
                 {
-                    return JsonSerializer.CreateDefault(settings).Deserialize<XmlDocument>(reader2);
+                    return JsonSerializer.CreateDefault(settings).Deserialize<XmlDocument>(jsonReader);
                 }
             }
         }

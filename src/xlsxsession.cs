@@ -194,8 +194,8 @@ namespace MainProxy
                     int lastColumn = (int)(workSheet.Descendants<Column>().LastOrDefault()?.Max.Value ?? 0);
                     if (lastColumn==0)
                     {
-                        var Sheetdata = workSheet.GetFirstChild<SheetData>();
-                        var usedColumns = Sheetdata?.Elements<Row>()
+                        var sheetData = workSheet.GetFirstChild<SheetData>();
+                        var usedColumns = sheetData?.Elements<Row>()
                             .SelectMany(r => r.Elements<Cell>()).Where(c => !string.IsNullOrEmpty(c.CellReference))
                             .Select(c => GetColumnIndex(c.CellReference)).Select(c => c)
                             .Distinct().OrderBy(c => c).ToList();
@@ -368,8 +368,8 @@ namespace MainProxy
 
         private static string getSheet2TabText(SpreadsheetDocument document, Sheet sheet, int firstRowNum, int lastRowNum, int startColumn, int endColumn,bool rowindex)
         {
-            // Retrieve a reference to the worksheet part.
-            var wsPart = getWorkSheetFromId(document, sheet.Id);
+            // Retrieve a reference to the worksheet.
+            var workSheet = getWorkSheetFromId(document, sheet.Id);
             SharedStringItem[] sharedStringTable;
             var sharedStringPart = document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault();
             if (sharedStringPart != null)
@@ -380,11 +380,11 @@ namespace MainProxy
             var builder = new StringBuilder();
             var styles = getDateStyles(document);
             foreach (var rRow in
-                from r in wsPart.Descendants<Row>()
+                from r in workSheet.Descendants<Row>()
                 where r.RowIndex >= firstRowNum && r.RowIndex <= lastRowNum
                 select r)
             {
-                bool StartRow = true;
+                bool isFirstCellInRow = true;
 
                 int col = startColumn;
                 int colindex = 0;
@@ -401,7 +401,7 @@ namespace MainProxy
                             break;
                         }
 
-                        if (StartRow)
+                        if (isFirstCellInRow)
                         {
                             if (builder.Length > 0)
                             {
@@ -411,7 +411,7 @@ namespace MainProxy
                             {
                                 builder.Append(rRow.RowIndex.ToString() + "\t");
                             }
-                            StartRow = false;
+                            isFirstCellInRow = false;
                         }
 
                         if (colindex > col)
@@ -493,16 +493,16 @@ namespace MainProxy
         {
            var uriPartDictionary = buildUriPartDictionary(document);
             var list = new List<uint>();
-            var XcellFormats = uriPartDictionary.Values.OfType<WorkbookStylesPart>().FirstOrDefault()?.Stylesheet.CellFormats;
+            var cellFormats = uriPartDictionary.Values.OfType<WorkbookStylesPart>().FirstOrDefault()?.Stylesheet.CellFormats;
             var numberingFormats = document.WorkbookPart.WorkbookStylesPart?.Stylesheet.NumberingFormats;
-            if (XcellFormats == null) // no styles part: no date styles
+            if (cellFormats == null) // no styles part: no date styles
             {
                 return list;
             }
             uint i = 0;
-            foreach (CellFormat XcellFormat in XcellFormats)
+            foreach (CellFormat cellFormat in cellFormats)
             {
-                var numberFormatId = XcellFormat.NumberFormatId.Value;
+                var numberFormatId = cellFormat.NumberFormatId.Value;
                 if ((numberFormatId >= 14 && numberFormatId <= 22) ||
                     (numberFormatId >= 45 && numberFormatId <= 47))
                 {
