@@ -97,7 +97,7 @@ namespace MainProxy
                 else
                     assertion = sts.GetSamlTicketWithOtp(username, password, token);
 
-                SamlAssertion = assertion.SamlAssertion.Xml.ToString();
+                SamlAssertion = assertion.SamlAssertion.Xml;
                 return true;
             }
             catch (Exception ex)
@@ -138,7 +138,7 @@ namespace MainProxy
                 var sts = new Sts(sessionInfo);
                 EesztTokenItem assertion = sts.GetSamlWithEszig(username, token, uid);
 
-                SamlAssertion = assertion.SamlAssertion.Xml.ToString();
+                SamlAssertion = assertion.SamlAssertion.Xml;
                 return true;
             }
             catch (Exception ex)

@@ -341,8 +341,7 @@ namespace MainProxy
                 try
                 {
                     StartSession(session);                  
-                    WinSCP.RemoteDirectoryInfo directory = session.ListDirectory(path);
-                    return directory;
+                    return session.ListDirectory(path);
                 }
                 catch (WinSCP.SessionException ex)
                 {

@@ -643,7 +643,7 @@ namespace MainProxy
         {
             // CSV szabály: ha elválasztó, idézőjel vagy újsor van benne ? idézőjelek között tesszük
             bool needsQuotes =
-                value.IndexOf(OutputFieldSeparator.ToString()) >= 0 ||
+                value.IndexOf(OutputFieldSeparator) >= 0 ||
                 value.IndexOf('"') >= 0 ||
                 value.IndexOf('\r') >= 0 ||
                 value.IndexOf('\n') >= 0;

@@ -77,7 +77,7 @@ public class MainXlsx
             {
               List<string> names = new List<string>();
               foreach (var sheet in document.WorkbookPart.Workbook.Descendants<Sheet>()) {
-                names.Add((String)sheet.Name);
+                names.Add(sheet.Name);
               }
               sheetName = names.ToArray();
               return sheetName.Length;
@@ -115,8 +115,8 @@ public class MainXlsx
             using (SpreadsheetDocument document = SpreadsheetDocument.Open(fileName, false))
             {
                 var sheet = getSheetFromIndex(document, sheetIndex);
-                sheetName = (String)sheet.Name;
-                var workSheet = getWorkSheetFromId(document, (String)sheet.Id);
+                sheetName = sheet.Name;
+                var workSheet = getWorkSheetFromId(document, sheet.Id);
                 rangeRef = workSheet.SheetDimension?.Reference?.InnerText;
                 if (rangeRef == "A1") {
                   rangeRef = "";
@@ -174,7 +174,7 @@ public class MainXlsx
                 List<int> indexes = new List<int>();
                 foreach (var sheet in workbookPart.Workbook.Descendants<Sheet>()) {
                   n++;
-                  if (sheetName == (String)sheet.Name)
+                  if (sheetName == sheet.Name)
                     indexes.Add(n);
                 }
                 sheetIndex = indexes.ToArray();
@@ -238,7 +238,7 @@ public class MainXlsx
 
     private static string getSheet2TabText(SpreadsheetDocument document, Sheet sheet, string rangeRef, bool rowindex)
     {
-        var workSheet = getWorkSheetFromId(document, (String)sheet.Id);
+        var workSheet = getWorkSheetFromId(document, sheet.Id);
         var strings = document.WorkbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault()?.SharedStringTable.Elements<SharedStringItem>().ToArray();
         StringBuilder sb = new StringBuilder();
         List<uint> dateStyles = getDateStyles(document);
@@ -288,7 +288,7 @@ public class MainXlsx
               else if (cell.DataType != null && cell.DataType.Value == CellValues.SharedString) {
                   cellValue = strings[int.Parse(cell.CellValue.Text)].InnerText;
               }
-              else if (cell.StyleIndex != null && dateStyles.Contains((UInt32)cell.StyleIndex)  && !string.IsNullOrEmpty(cell.CellValue.Text)) {
+              else if (cell.StyleIndex != null && dateStyles.Contains(cell.StyleIndex)  && !string.IsNullOrEmpty(cell.CellValue.Text)) {
                   double d;
                   if (double.TryParse(cell.CellValue.Text, NumberStyles.Any, CultureInfo.InvariantCulture.NumberFormat, out d)) {
                     try {
@@ -373,18 +373,16 @@ public class MainXlsx
     }
 
     private static Sheet getSheetFromName(SpreadsheetDocument document, String sheetName) {
-      var sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().FirstOrDefault(s => s.Name.HasValue && s.Name.Value == sheetName);
-      return sheet;
+      return document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().FirstOrDefault(s => s.Name.HasValue && s.Name.Value == sheetName);
     }
 
     private static Sheet getSheetFromIndex(SpreadsheetDocument document, int sheetIndex)
     {
-      var sheet = document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().ElementAt(sheetIndex);
-      return sheet;
+      return document.WorkbookPart.Workbook.Sheets.Elements<Sheet>().ElementAt(sheetIndex);
     }
 
     private static Worksheet getWorkSheetFromId(SpreadsheetDocument document, string sheetId) {
-      WorksheetPart worksheetPart = ((WorksheetPart)document.WorkbookPart.GetPartById(sheetId));
+      WorksheetPart worksheetPart = (WorksheetPart)document.WorkbookPart.GetPartById(sheetId);
       return worksheetPart.Worksheet;
     }
 
@@ -425,7 +423,7 @@ public class MainXlsx
         char c = columnName[i];
         if (!char.IsLetter(c))
           break;
-        columnIndex = (columnIndex * 26) + ((int)c - (int)('A') + 1);
+        columnIndex = (columnIndex * 26) + (c - 'A' + 1);
       }
       return columnIndex;
     }

@@ -37,7 +37,7 @@ public class NavKobak
 
     var finalBytes = decryptor.TransformFinalBlock (cipherTextBytes, 0, cipherTextBytes.Length);
     var outData = Encoding.UTF8.GetString(finalBytes);
-    outData = outData.Replace(((Char)16), ' ').TrimEnd();
+    outData = outData.Replace((Char)16, ' ').TrimEnd();
     return outData;
   }
 

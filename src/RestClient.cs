@@ -85,7 +85,7 @@ namespace MainProxy
                         System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.SystemDefault;
                         break;
                     case "1.3":
-                        System.Net.ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000;
+                        System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls13;
                         break;
                 }
                
@@ -342,8 +342,7 @@ namespace MainProxy
 
         public string securityProtocols()
         {
-            var sp = System.Net.ServicePointManager.SecurityProtocol;
-            return sp.ToString();
+            return System.Net.ServicePointManager.SecurityProtocol.ToString();
         }
     }
 }

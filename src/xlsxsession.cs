@@ -70,7 +70,7 @@ namespace MainProxy
                 {
                     int modulo = (dividend - 1) % 26;
                     columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                    dividend = (int)((dividend - modulo) / 26);
+                    dividend = (dividend - modulo) / 26;
                 }
             }
             catch 
@@ -197,7 +197,7 @@ namespace MainProxy
                         var sheetData = workSheet.GetFirstChild<SheetData>();
                         var usedColumns = sheetData?.Elements<Row>()
                             .SelectMany(r => r.Elements<Cell>()).Where(c => !string.IsNullOrEmpty(c.CellReference))
-                            .Select(c => GetColumnIndex(c.CellReference)).Select(c => c)
+                            .Select(c => GetColumnIndex(c.CellReference))
                             .Distinct().OrderBy(c => c).ToList();
                         if(usedColumns==null)
                         {
@@ -510,9 +510,9 @@ namespace MainProxy
                 }
                 else if (numberFormatId >= 164)
                 {
-                    var formatString = ((NumberingFormat)numberingFormats
+                    var formatString = numberingFormats
                         .Cast<NumberingFormat>()
-                        .Single(f => f.NumberFormatId.Value == numberFormatId)).FormatCode.Value;
+                        .Single(f => f.NumberFormatId.Value == numberFormatId).FormatCode.Value;
                     if (formatString.Contains("yy") || formatString.Contains("dd") || formatString.Contains("mm") ||
                         formatString.Contains("MM"))
                     {
