@@ -81,29 +81,29 @@ namespace MainProxy
             {
                 ClearError();
 
-                // Step 1. We hash the passphrase using MD5
+                // We hash the passphrase using MD5
                 // We use the MD5 hash generator as the result is a 128 bit byte array
                 // which is a valid length for the TripleDES encoder we use below
 
                 MD5CryptoServiceProvider hashProvider = new MD5CryptoServiceProvider();
                 byte[] tdesKey = hashProvider.ComputeHash(pass);
 
-                // Step 2. Create a new TripleDESCryptoServiceProvider object
+                // Create a new TripleDESCryptoServiceProvider object
                 TripleDESCryptoServiceProvider tdesProvider = new TripleDESCryptoServiceProvider();
 
-                // Step 3. Setup the encoder
+                // Setup the encoder
                 tdesProvider.Key = tdesKey;
                 tdesProvider.Mode = CipherMode.ECB;
                 tdesProvider.Padding = PaddingMode.PKCS7;
 
-                // Step 4. Attempt to encrypt the data
+                // Attempt to encrypt the data
                 byte[] Results = tdesProvider.CreateEncryptor().TransformFinalBlock(data, 0, data.Length);
 
                 // Clear the TripleDes and Hashprovider services of any sensitive information
                 hashProvider.Clear();
                 tdesProvider.Clear();
 
-                // Step 5. Return the encrypted bytes
+                // Return the encrypted bytes
                 return Results;
             }
 
@@ -122,27 +122,27 @@ namespace MainProxy
             {
                 ClearError();
 
-                // Step 1. We hash the passphrase using MD5
+                // We hash the passphrase using MD5
                 // We use the MD5 hash generator as the result is a 128 bit byte array
                 // which is a valid length for the TripleDES encoder we use below
                 MD5CryptoServiceProvider hashProvider = new MD5CryptoServiceProvider();
                 byte[] tdesKey = hashProvider.ComputeHash(pass);
 
-                // Step 2. Create a new TripleDESCryptoServiceProvider object
+                // Create a new TripleDESCryptoServiceProvider object
                 TripleDESCryptoServiceProvider tdesProvider = new TripleDESCryptoServiceProvider();
 
-                // Step 3. Setup the decoder
+                // Setup the decoder
                 tdesProvider.Key = tdesKey;
                 tdesProvider.Mode = CipherMode.ECB;
                 tdesProvider.Padding = PaddingMode.PKCS7;
 
-                // Step 4. Attempt to decrypt the data
+                // Attempt to decrypt the data
                 byte[] Results = tdesProvider.CreateDecryptor().TransformFinalBlock(data, 0, data.Length);
                 // Clear the TripleDes and Hashprovider services of any sensitive information
                 hashProvider.Clear();
                 tdesProvider.Clear();
 
-                // Step 5. Return the decrypted bytes
+                // Return the decrypted bytes
                 return Results;
             }
             catch (Exception ex)
@@ -326,7 +326,7 @@ namespace MainProxy
         public string InputFieldSeparator { get; set; } = ";";
 
         /// <summary>
-        /// Felolvasott fájl mező database név dupla idézésjel "
+        /// Felolvasott fájl mezőhatároló karaktere, alapból dupla idézőjel "
         /// </summary>
         public string InputFieldWrapper { get; set; } = "\"";
 
@@ -492,7 +492,7 @@ namespace MainProxy
             if (int.TryParse(normalized, out int codepage))
                 return Encoding.GetEncoding(codepage);
 
-            // Back to line: default .NET encoding name pl. UNICODE, Latin1, etc.
+            // Fallback: default .NET encoding name pl. UNICODE, Latin1, etc.
             return Encoding.GetEncoding(name);
         }
 
@@ -641,7 +641,7 @@ namespace MainProxy
 
         private string EscapeField(string value)
         {
-            // CSV szabály: ha elválasztó, idézőjel vagy újsor van benne ? idézőjelek között tesszük
+            // CSV szabály: ha elválasztó, idézőjel vagy újsor van benne → idézőjelek között tesszük
             bool needsQuotes =
                 value.IndexOf(OutputFieldSeparator) >= 0 ||
                 value.IndexOf('"') >= 0 ||
